@@ -1,0 +1,24 @@
+using CyteVel.Services;
+using Xunit;
+
+namespace CyteVel.Tests;
+
+public class ApiBusinessExceptionTests
+{
+    [Fact]
+    public void Message_DropsCodeLabelsAndIdentifiers_KeepsRawValues()
+    {
+        var exception = new ApiBusinessException("1001", "错误码: 1001 上传失败 TW-42", "raw detail");
+
+        Assert.Equal("上传失败", exception.Message);
+        Assert.Equal("1001", exception.Code);
+        Assert.Equal("raw detail", exception.Detail);
+    }
+
+    [Fact]
+    public void Message_FallsBackWhenNothingReadableIsLeft()
+    {
+        Assert.Equal("请求失败，请稍后重试。", new ApiBusinessException("1", "  ").Message);
+        Assert.Equal("请求失败，请稍后重试。", new ApiBusinessException("1", "code=500").Message);
+    }
+}
