@@ -67,6 +67,22 @@ namespace CyteVel
         public static AppChannelRuntimeConfig Current => current;
 
         /// <summary>
+        /// Points a fixed backend URL at the server named by the CYTEVEL_SERVER environment
+        /// variable (scheme, host and port), keeping its path and query; unset, the URL is kept.
+        /// </summary>
+        public static string ResolveServerUrl(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("CYTEVEL_SERVER");
+            if (string.IsNullOrWhiteSpace(server))
+            {
+                return url;
+            }
+
+            var pathStart = url.IndexOfAny(new[] { '/', '?' }, url.IndexOf("://", StringComparison.Ordinal) + 3);
+            return server.TrimEnd('/') + (pathStart < 0 ? string.Empty : url[pathStart..]);
+        }
+
+        /// <summary>
         /// 应用渠道运行时配置
         /// </summary>
         /// <param name="config">渠道配置</param>

@@ -41,6 +41,15 @@ namespace CyteVel
         }
 
         /// <summary>
+        /// 窗口加载后检查应用更新
+        /// </summary>
+        private async void MainWindow_OnLoaded(object sender, RoutedEventArgs e)
+        {
+            Loaded -= MainWindow_OnLoaded;
+            await CheckForAppUpdateAsync();
+        }
+
+        /// <summary>
         /// 显示登录遮罩
         /// </summary>
         /// <param name="onLoggedIn">登录成功后执行的操作</param>

@@ -604,7 +604,7 @@ public static partial class AiComicDramaApiClient
         long timestamp,
         CancellationToken cancellationToken)
     {
-        var url = $"https://biz.service.example/biz/base/api/c={cCode}&v=9.0&a={AppConfig.AppId}&t={timestamp}";
+        var url = AppConfig.ResolveServerUrl($"https://biz.service.example/biz/base/api/c={cCode}&v=9.0&a={AppConfig.AppId}&t={timestamp}");
         var urlParams = BuildUrlParams(url);
 
         var payload = new Dictionary<string, object?>

@@ -1,5 +1,6 @@
 namespace CyteVel.Services;
 
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.IO;
@@ -375,7 +376,7 @@ public static partial class AiComicDramaApiClient
     private static string BuildComplaintUploadUrl(string objectKey)
     {
         var endpoint = ComplaintUploadEndpoint.Replace("https://", string.Empty, StringComparison.OrdinalIgnoreCase);
-        return $"https://{ComplaintUploadBucketName}.{endpoint}/{objectKey}";
+        return AppConfig.ResolveServerUrl($"https://{ComplaintUploadBucketName}.{endpoint}/{objectKey}");
     }
 
     private static string BuildOssAuthorization(
@@ -470,7 +471,7 @@ public static partial class AiComicDramaApiClient
     private static void LogWorksLegacyRequest(int cCode, string commandName, object param)
     {
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var url = $"https://api.works.example/tuiwen/tts/api/c={cCode}&v=4.0&t={timestamp}&a={AppConfig.AppId}";
+        var url = AppConfig.ResolveServerUrl($"https://api.works.example/tuiwen/tts/api/c={cCode}&v=4.0&t={timestamp}&a={AppConfig.AppId}");
         var urlParams = BuildUrlParams(url);
         var paramJson = JsonSerializer.Serialize(param, JsonOptions);
         AppLogger.Info($"WORKS_API_REQUEST. c={cCode}, cmd={commandName}, url={url}, urlParams={urlParams}, param={paramJson}");

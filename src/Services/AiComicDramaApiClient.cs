@@ -22,9 +22,9 @@ namespace CyteVel.Services;
 
 public static partial class AiComicDramaApiClient
 {
-    private const string BaseUrl = "https://bizt.example/api/api.php?v=4.0";
-    private const string NewBaseUrl = "https://ser.example/tuiwen/tts/api";
-    private const string FeedbackApiBaseUrl = "https://feedback.example";
+    private static readonly string BaseUrl = AppConfig.ResolveServerUrl("https://bizt.example/api/api.php?v=4.0");
+    private static readonly string NewBaseUrl = AppConfig.ResolveServerUrl("https://ser.example/tuiwen/tts/api");
+    private static readonly string FeedbackApiBaseUrl = AppConfig.ResolveServerUrl("https://feedback.example");
     private const string ComplaintUploadEndpoint = "https://oss-cn-qingdao.aliyuncs.com";
     private const string ComplaintUploadBucketName = "webtts";
     private const string ComplaintUploadRootDir = "android/image/";

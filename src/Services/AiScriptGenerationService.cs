@@ -16,7 +16,7 @@ namespace CyteVel.Services;
 
 public static class AiScriptGenerationService
 {
-    private const string BaseUrl = "https://service.aiscript.example";
+    private static readonly string BaseUrl = AppConfig.ResolveServerUrl("https://service.aiscript.example");
     private const int CCode = 14038;
     private const int PromptId = 333335;
     private static readonly HttpClient HttpClient = new()

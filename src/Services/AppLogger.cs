@@ -25,7 +25,7 @@ public static class AppLogger
         Write("INFO", message, null);
     }
 
-    public static void Error(string message, Exception? exception)
+    public static void Error(string message, Exception? exception = null)
     {
         Write("ERROR", message, exception);
     }

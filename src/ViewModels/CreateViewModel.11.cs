@@ -63,14 +63,14 @@ public sealed partial class CreateViewModel : ViewModelBase
             // its draft flag. The later branch choice needs the state from before the save.
             var isNewAsset = SelectedAsset.Id <= 0 || SelectedAsset.IsDraft;
             var willConsumePoints = SelectedAsset.ReferenceImages.Count > 0;
-            var confirmed = await ConfirmPointCostAsync(2, 1, "是否开始AI生图？", willRefund: willConsumePoints);
+            var confirmed = await ConfirmPointCostAsync(2, 1, "是否开始AI生图？", refImageCount: willConsumePoints ? SelectedAsset.ReferenceImages.Count : 0);
             if (!confirmed) return;
 
             // Unsaved or draft assets must be persisted before generation. If the save fails, the
             // method returns, and the finally block still clears the busy state.
             if (SelectedAsset.Id <= 0 || SelectedAsset.IsDraft)
             {
-                var saved = await SaveSelectedAssetAsync(triggerGeneration: false, force: false);
+                var saved = await SaveSelectedAssetAsync(showMessage: false, requireImage: false);
                 if (!saved)
                 {
                     return;
@@ -153,7 +153,7 @@ public sealed partial class CreateViewModel : ViewModelBase
                 // chance to deal with it before it becomes an exception.
                 if (IsAssetImageGenerationFailed(returnedAsset))
                 {
-                    if (await TryHandleAssetImageFailureRightsAsync(returnedAsset))
+                    if (await TryHandleAssetImageFailureRightsAsync(new[] { returnedAsset }))
                     {
                         RestoreAssetStatus(generatingSelectedAsset, originalAssetStatus, true);
                         RefreshSelectedAssetBindings();
@@ -168,7 +168,7 @@ public sealed partial class CreateViewModel : ViewModelBase
                 // as a failure as well.
                 if (string.IsNullOrWhiteSpace(generatingSelectedAsset.ImageUrl))
                 {
-                    if (await TryHandleAssetImageFailureRightsAsync(generatingSelectedAsset))
+                    if (await TryHandleAssetImageFailureRightsAsync(new[] { generatingSelectedAsset }))
                     {
                         RestoreAssetStatus(generatingSelectedAsset, originalAssetStatus, true);
                         RefreshSelectedAssetBindings();

@@ -13,9 +13,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using CyteVel.Api;
 using CyteVel.Commands;
-using CyteVel.Infrastructure;
 using CyteVel.Models;
 using CyteVel.Services;
 

@@ -634,6 +634,32 @@ namespace CyteVel.ViewModels
         }
 
         /// <summary>
+        /// Submits the final video under the entered name, with the subtitle settings when
+        /// subtitles are on. A reply saying the export has already started counts as submitted; a
+        /// reply saying the merge is not complete shows that subtitles must wait.
+        /// </summary>
+        private async Task SubmitFinalVideoAsync()
+        {
+            try
+            {
+                var result = await AiComicDramaApiClient.SubmitFinalVideoAsync(ScriptId, FinalWorkName.Trim(), SubtitleEnabled, SubtitleEnabled ? BuildSubtitleFontParam() : null);
+                AppLogger.Info($"CreatePage.SubmitFinalVideo success. scriptId={result.ScriptId}, name={FinalWorkName}, subtitle={SubtitleEnabled}");
+            }
+            catch (ApiBusinessException ex) when (IsFinalVideoExportStartedMessage(ex.Message))
+            {
+                AppLogger.Info($"CreatePage.SubmitFinalVideo treated as submitted. scriptId={ScriptId}, message={ex.Message}");
+            }
+            catch (ApiBusinessException ex) when (IsFinalVideoNotMergeCompleteMessage(ex.Message))
+            {
+                ClearBusyStateBeforePrompt();
+                MessageBox.Show("视频还在合成中，合成完成后才能添加字幕，请稍后再提交。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            await CompleteFinalVideoSubmitAsync();
+        }
+
+        /// <summary>
         /// Resets the wizard, clears busy, shows a toast that does not block, then notifies the
         /// callback in Professional mode.
         /// </summary>

@@ -719,7 +719,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         }
 
         // The picker is owned by whichever window is active, or by none if no window is active.
-        var picker = new AssetPickerWindow(0, ScriptId, allowMultiple: true) { Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive) };
+        var picker = new AssetPickerWindow(0, ScriptId, currentWorkOnly: true) { Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive) };
         var pickerResult = picker.ShowDialog();
         if (!pickerResult.GetValueOrDefault() || string.IsNullOrWhiteSpace(picker.SelectedImageUrl))
         {

@@ -512,7 +512,7 @@ private void EnsureSelectedStoryboard()
             SelectAsset(item);
             try
             {
-                if (!(await SaveSelectedAssetAsync(showPrompt: false, showErrors: true)))
+                if (!(await SaveSelectedAssetAsync(showMessage: false)))
                 {
                     MessageBox.Show("请先保存当前" + CurrentAssetTitle + "，保存成功后再进入下一步。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     return false;

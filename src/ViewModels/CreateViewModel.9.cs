@@ -505,7 +505,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         try
         {
             AppLogger.Info($"CreatePage.CustomReference open asset picker. scriptId={ScriptId}, assetId={SelectedAsset.Id}, assetTab={CurrentAssetTab}");
-            var picker = new AssetPickerWindow(CurrentAssetTab, ScriptId, allowCollectionLoad: false, showMaterialLibraryOption: true)
+            var picker = new AssetPickerWindow(CurrentAssetTab, ScriptId, currentWorkOnly: false, allowLocalUpload: true)
             {
                 Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive),
             };

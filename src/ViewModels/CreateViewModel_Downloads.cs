@@ -19,7 +19,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CyteVel.Commands;
-using CyteVel.Helpers;
 using CyteVel.Models;
 using CyteVel.Services;
 using CyteVel.Views;
@@ -152,7 +151,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         TertiaryActionCommand = new RelayCommand(_ => HandleTertiaryAction(), CanExecuteCreateInteraction);
         OpenAssetCommand = new RelayCommand(OpenAsset);
         DeleteAssetCommand = new AsyncRelayCommand(async parameter => await DeleteAssetAsync(parameter));
-        SaveAssetCommand = new AsyncRelayCommand(_ => SaveSelectedAssetAsync(showSuccessMessage: true, regenerateFinalVideo: true));
+        SaveAssetCommand = new AsyncRelayCommand(_ => SaveSelectedAssetAsync(showMessage: true));
         GenerateSelectedAssetCommand = new AsyncRelayCommand(_ => GenerateSelectedAssetAsync());
         ExpandAssetPromptCommand = new AsyncRelayCommand(_ => ExpandAssetPromptAsync());
         ClearAssetDescriptionCommand = new RelayCommand(_ => ClearAssetDescription());

@@ -481,8 +481,8 @@ public sealed class MyAssetsViewModel : ViewModelBase
             AssetFolders.Clear();
             var result = await AiComicDramaApiClient.GetScriptAssetFoldersAsync(
                 page: 1,
-                limit: PageSize,
-                mediaTypes: "3,4,5,6,7,8,9,10,11,12");
+                pageSize: PageSize,
+                statusList: "3,4,5,6,7,8,9,10,11,12");
 
             foreach (var folder in result.Items)
             {
@@ -513,9 +513,9 @@ public sealed class MyAssetsViewModel : ViewModelBase
             var resourceType = int.TryParse(selectedCategory?.Value, out var value) ? value : 1;
 
             var result = await AiComicDramaApiClient.GetComicDramaResourceCollectionsAsync(
-                resourceType: resourceType,
+                belongType: resourceType,
                 page: 1,
-                limit: PageSize);
+                pageSize: PageSize);
 
             foreach (var item in result.Items)
             {

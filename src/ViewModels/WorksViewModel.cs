@@ -455,7 +455,7 @@ public sealed class WorksViewModel : ViewModelBase
 
     private static void OpenMembershipPurchaseWindow()
     {
-        var window = new MembershipPurchaseWindow(openOnEquityCenter: false);
+        var window = new MembershipPurchaseWindow(startOnFuelTab: false);
         // The owner is the active window, else the main window, and is set only when one is found
         // and differs from the new window. ShowDialog then blocks until the purchase window
         // closes.

@@ -343,7 +343,7 @@ namespace CyteVel.Views
         {
             // Falls back to the application main window when this dialog has no owner.
             Window owner = Owner ?? Application.Current.MainWindow;
-            MembershipPurchaseWindow membershipWindow = new MembershipPurchaseWindow(isInitialPageEnabled: false, isRequiredWindow: false)
+            MembershipPurchaseWindow membershipWindow = new MembershipPurchaseWindow(isMemberUser: false, startOnFuelTab: false)
             {
                 Owner = owner
             };
@@ -359,7 +359,7 @@ namespace CyteVel.Views
             // While this dialog is visible the toast attaches to it; otherwise it goes to the
             // owner or the main window.
             Window owner = IsVisible ? this : Owner ?? Application.Current.MainWindow;
-            ToastWindow toast = new ToastWindow(message, owner, showCloseButton: true);
+            ToastWindow toast = new ToastWindow(message, owner, centerInOwner: true);
             toast.Show();
         }
 

@@ -89,6 +89,33 @@ public partial class OrdersWindow : Window, INotifyPropertyChanged
         await LoadOrdersAsync();
     }
 
+    /// <summary>
+    /// Replaces the list with the user's orders from the server; a failure leaves the list empty
+    /// and shows the reason.
+    /// </summary>
+    private async Task LoadOrdersAsync()
+    {
+        IsLoading = true;
+        StatusMessage = string.Empty;
+        Orders.Clear();
+        try
+        {
+            foreach (var item in await LegacyLoginApiClient.GetOrderStatusListAsync())
+            {
+                Orders.Add(CreateOrderViewItem(item));
+            }
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("OrdersWindow.LoadOrdersAsync failed.", ex);
+            StatusMessage = "订单加载失败：" + ex.Message;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
     private void CloseButton_OnClick(object sender, RoutedEventArgs e)
     {
         Close();
