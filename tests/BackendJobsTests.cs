@@ -1,0 +1,270 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using CyteVel.Models;
+using CyteVel.Services;
+using Xunit;
+
+namespace CyteVel.Tests;
+
+/// <summary>One test per user job, through the client's own services, against the stubs/ server.</summary>
+[Collection("stub server")]
+public class BackendJobsTests
+{
+    private const string Script = "场景：江边小镇\n阿明：今天一定要找到那把钥匙。\n小雨：道具：铜钥匙，就藏在桥下。\n阿明：我们走吧！";
+    private readonly StubServerFixture server;
+
+    public BackendJobsTests(StubServerFixture server)
+    {
+        this.server = server;
+        AuthSessionService.EnsureLoggedInAsync().GetAwaiter().GetResult();
+    }
+
+    private static async Task<ComicAssetBundle> CreateScriptAsync() =>
+        await AiComicDramaApiClient.ExtractScriptAssetsAsync(Script, "日漫", "日式动画", "9:16", 1);
+
+    [Fact]
+    public async Task Home_ListsCategoriesAndMapsSamples()
+    {
+        var categories = await AiComicDramaApiClient.GetCategoriesAsync();
+        var samples = await AiComicDramaApiClient.GetSamplesAsync(categories[0].TypeId, 1, 2);
+
+        Assert.Equal(2, samples.Count);
+        Assert.Equal("热门", samples[0].BadgeText);
+        Assert.True(samples[0].ShowBadgeText);
+        Assert.Equal(Math.Round(220d * 16 / 9 + 64), samples[0].EstimatedCardHeight);
+        Assert.Equal(Math.Round(220d * 9 / 16 + 64), samples[1].EstimatedCardHeight);
+        Assert.StartsWith(categories[0].Name, samples[0].PromptPreview);
+    }
+
+    [Fact]
+    public async Task ResourceLibrary_FiltersAndCollects()
+    {
+        var types = await AiComicDramaApiClient.GetComicDramaResourceTypesAsync(1);
+        var page = await AiComicDramaApiClient.GetComicDramaResourcesAsync(1, 1, 5, typeId: types.Categories[0].TypeId);
+        var resource = page.Items[0];
+
+        await AiComicDramaApiClient.UpdateComicDramaResourceCollectionAsync("add", 1, resource.Id);
+        var collected = await AiComicDramaApiClient.GetComicDramaResourceCollectionsAsync(1);
+        await AiComicDramaApiClient.UpdateComicDramaResourceCollectionAsync("cancel", 1, resource.Id);
+
+        Assert.Equal(3, types.Genders.Count);
+        Assert.All(page.Items, item => Assert.Equal(types.Categories[0].TypeId, item.TypeId));
+        Assert.Contains(collected.Items, item => item.Id == resource.Id && item.IsCollected);
+        Assert.DoesNotContain((await AiComicDramaApiClient.GetComicDramaResourceCollectionsAsync(1)).Items, item => item.Id == resource.Id);
+    }
+
+    [Fact]
+    public async Task AiScript_StreamsTextFromPromptAndRefusesAnEmptyOne()
+    {
+        var chunks = new List<string>();
+        var script = await AiScriptGenerationService.GenerateScriptAsync(new AiScriptCreationOptions { ScriptTheme = "星际旅行", MainPlot = "飞船迷航", Style = "科幻", WordCount = 300 }, chunks.Add);
+
+        Assert.Contains("星际旅行", script);
+        Assert.True(chunks.Count > 1);
+        await Assert.ThrowsAsync<ApiBusinessException>(() => AiScriptGenerationService.GenerateScriptAsync(new AiScriptCreationOptions { WordCount = 300 }));
+    }
+
+    [Fact]
+    public async Task CreateScript_ExtractsAssetsAndReportsStatus()
+    {
+        var bundle = await CreateScriptAsync();
+        var status = await AiComicDramaApiClient.GetScriptStatusAsync(bundle.ScriptId);
+        var folders = await AiComicDramaApiClient.GetScriptAssetFoldersAsync(1, 50);
+
+        Assert.Equal(new[] { "阿明", "小雨" }, bundle.Characters.Select(item => item.Name));
+        Assert.Equal("江边小镇", Assert.Single(bundle.Scenes).Name);
+        Assert.Equal("铜钥匙", Assert.Single(bundle.Props).Name);
+        Assert.Equal(3, status.Status);
+        Assert.Equal(Script, status.ScriptContent);
+        Assert.Contains(folders.Items, folder => folder.Id == bundle.ScriptId);
+    }
+
+    [Fact]
+    public async Task Assets_AddRenameDrawAndDelete()
+    {
+        var bundle = await CreateScriptAsync();
+        var added = await AiComicDramaApiClient.AddAssetAsync(bundle.ScriptId, 3, "灯笼", null, "红色灯笼");
+        await AiComicDramaApiClient.UpdateAssetAsync(added.Id, "宫灯", "", "红色宫灯");
+        var drawn = await AiComicDramaApiClient.DrawAssetImageAsync(added.Id);
+        var props = (await AiComicDramaApiClient.GetAssetStoreListAsync(bundle.ScriptId, 3)).Props;
+        await AiComicDramaApiClient.DeleteAssetAsync(added.Id);
+
+        Assert.Equal("Pending", added.Status);
+        Assert.Equal("Ready", drawn.Status);
+        Assert.Equal("宫灯", drawn.Name);
+        Assert.StartsWith(server.ServerUrl + "/images/", drawn.ImageUrl);
+        Assert.Contains(props, item => item.Name == "宫灯" && item.ImageUrl == drawn.ImageUrl);
+        Assert.DoesNotContain((await AiComicDramaApiClient.GetAssetStoreListAsync(bundle.ScriptId)).Props, item => item.Id == added.Id);
+    }
+
+    [Fact]
+    public async Task Storyboard_GeneratesScenesVideosAndHistory()
+    {
+        var scriptId = (await CreateScriptAsync()).ScriptId;
+        await AiComicDramaApiClient.GenerateStoryboardAsync(scriptId, "1");
+        var generated = await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
+        var scenes = await AiComicDramaApiClient.GetStoryboardVideoListAsync(scriptId);
+        var submitted = await AiComicDramaApiClient.BatchSubmitVideoGenerationAsync(scenes.Select(scene => scene.StoryboardId).ToArray());
+        var ready = await AiComicDramaApiClient.GetStoryboardVideoListAsync(scriptId);
+        await AiComicDramaApiClient.RegenerateStoryboardVideoAsync(ready[0].StoryboardId, "新的画面", ready[0].Description, ready[0].RelationAssets);
+        var history = await AiComicDramaApiClient.GetStoryboardHistoryVideoListAsync(ready[0].StoryboardId);
+
+        Assert.Equal(ScriptGenerationStage.StoryboardGenerated, generated.Status);
+        Assert.Equal(4, scenes.Count);
+        Assert.Equal(4, submitted.TotalCount);
+        Assert.All(ready, scene => Assert.True(scene.IsReady));
+        Assert.Contains(ready[1].RelationAssets, asset => asset.AssetName == "阿明" && asset.AssetType == 1);
+        Assert.Equal(ready[0].VideoUrl, Assert.Single(history).VideoUrl);
+    }
+
+    [Fact]
+    public async Task FinalVideo_MergesThenBecomesAWorkThatCanBeRenamedAndDeleted()
+    {
+        var scriptId = (await CreateScriptAsync()).ScriptId;
+        await AiComicDramaApiClient.GenerateStoryboardAsync(scriptId, "1");
+        await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
+        var scenes = await AiComicDramaApiClient.GetStoryboardVideoListAsync(scriptId);
+        await AiComicDramaApiClient.BatchSubmitVideoGenerationAsync(scenes.Select(scene => scene.StoryboardId).ToArray());
+        await AiComicDramaApiClient.GetStoryboardVideoListAsync(scriptId);
+
+        var early = await Assert.ThrowsAsync<ApiBusinessException>(() => AiComicDramaApiClient.SubmitFinalVideoAsync(scriptId, "江边", false, null));
+        await AiComicDramaApiClient.MergeStoryboardVideoAsync(scriptId);
+        var merged = await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
+        await AiComicDramaApiClient.SubmitFinalVideoAsync(scriptId, "江边", true, new { fontCode = "10011" });
+        var work = (await AiComicDramaApiClient.GetWorksPageAsync(1, 80)).Items.First(item => item.ScriptId == scriptId);
+        await AiComicDramaApiClient.RenameWorkAsync(work.Id, "江边夜话");
+        var renamed = (await AiComicDramaApiClient.GetWorksPageAsync(1, 80)).Items.First(item => item.Id == work.Id);
+        await AiComicDramaApiClient.DeleteWorkAsync(work.Id, renamed.TaskName);
+
+        Assert.Contains("剧本状态不是合并完成", early.Message);
+        Assert.Equal(8, merged.Status);
+        Assert.EndsWith("-merged.mp4", merged.MergedUrl);
+        Assert.True(work.IsInProgress);
+        Assert.True(renamed.IsReady);
+        Assert.Equal("江边夜话", renamed.TaskName);
+        Assert.DoesNotContain((await AiComicDramaApiClient.GetWorksPageAsync(1, 80)).Items, item => item.Id == work.Id);
+    }
+
+    [Fact]
+    public async Task AutoCreation_SubmitsScriptAsRunningWork()
+    {
+        var result = await AiComicDramaApiClient.SubmitAutoComicCreationAsync(Script, "日漫", "日式动画", "9:16", 1);
+        var running = await AiComicDramaApiClient.GetRunningWorksAsync(new[] { result.TaskId });
+
+        Assert.Equal("场景：江边小镇", result.WorkName);
+        Assert.Equal(result.ScriptId, Assert.Single(running).ScriptId);
+    }
+
+    [Fact]
+    public async Task Upload_PutsImageAndReturnsItsAddress()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"upload-{Guid.NewGuid():N}.png");
+        await File.WriteAllBytesAsync(path, new byte[] { 1, 2, 3, 4 });
+
+        var url = await AiComicDramaApiClient.UploadLocalImageAsync(path);
+
+        Assert.StartsWith(server.ServerUrl + "/android/image/", url);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, await new HttpClient().GetByteArrayAsync(url));
+    }
+
+    [Fact]
+    public async Task Subtitles_ListFontsAndPreviewText()
+    {
+        var fonts = await AiComicDramaApiClient.GetSubtitleFontOptionsAsync();
+        var preview = await AiComicDramaApiClient.PreviewSubtitleAsync("你好", new { fontCode = "10011" });
+
+        Assert.Equal(server.ServerUrl + "/images/font-10011.png", fonts[0].ImageUrl);
+        Assert.Equal("思源黑体, Microsoft YaHei UI", fonts[0].PreviewFontFamily);
+        Assert.StartsWith(server.ServerUrl + "/images/subtitle-", preview);
+    }
+
+    [Fact]
+    public async Task Points_CalculatedFromTheAction()
+    {
+        Assert.Equal(4, await AiComicDramaApiClient.CalculatePointsAsync(0, 2, 0, 0, 0, ""));
+        Assert.Equal(12, await AiComicDramaApiClient.CalculatePointsAsync(0, 0, 0, 0, 12, "S1"));
+    }
+
+    [Fact]
+    public async Task Session_VisitorLoginIsKeptAndLogoutEndsIt()
+    {
+        var session = await AuthSessionService.EnsureLoggedInAsync();
+        var saved = JsonSerializer.Deserialize<AuthSession>(await File.ReadAllTextAsync(AuthSessionService.SessionFilePath))!;
+        await LegacyLoginApiClient.UserLogoutAsync();
+        var refused = await Assert.ThrowsAsync<ApiBusinessException>(() => LegacyLoginApiClient.GetUserRightsAsync());
+        AuthSessionService.Clear();
+        var again = await AuthSessionService.EnsureLoggedInAsync();
+
+        Assert.True(session.IsLoggedIn);
+        Assert.Equal(session.Token, saved.Token);
+        Assert.Equal("请先登录", refused.Message);
+        Assert.Equal(session.UserId, again.UserId);
+        Assert.NotEqual(session.Token, again.Token);
+    }
+
+    [Fact]
+    public async Task Rights_ShowNoMembershipAndRecordSpentPoints()
+    {
+        var bundle = await CreateScriptAsync();
+        var before = await LegacyLoginApiClient.GetUserRightsAsync();
+        await AiComicDramaApiClient.DrawAssetImageAsync(bundle.Characters[0].Id, "少年");
+        var after = await LegacyLoginApiClient.GetUserRightsAsync();
+        var spent = await LegacyLoginApiClient.GetUserRightRecordsAsync("expend", 1, 50);
+        var granted = await LegacyLoginApiClient.GetUserRightRecordsAsync("add", 1, 50);
+
+        Assert.False(MembershipStatusService.IsMember(after));
+        Assert.False(await MembershipStatusService.IsCurrentUserMemberAsync());
+        Assert.Equal("未开通会员", MembershipStatusService.BuildMembershipText(after));
+        Assert.Equal(int.Parse(before.NumberDetail[0].RemainingFree) - 2, int.Parse(after.NumberDetail[0].RemainingFree));
+        Assert.Equal("AI生图：阿明", spent.Records[0].Desc);
+        Assert.Equal("100", Assert.Single(granted.Records).Quantity);
+    }
+
+    [Fact]
+    public async Task Orders_AreCreatedUnpaidAndCouponIsOffered()
+    {
+        var products = await LegacyLoginApiClient.GetProductInfoAsync();
+        var coupon = await LegacyLoginApiClient.GetCouponInfoAsync();
+        var wechat = await LegacyLoginApiClient.CreateWxUnifiedOrderAsync(products[0].ProductId, coupon!.Id);
+        var alipay = await LegacyLoginApiClient.CreateAliUnifiedOrderAsync(products[2].ProductId, "");
+        var list = await LegacyLoginApiClient.GetOrderStatusListAsync();
+
+        Assert.StartsWith("weixin://", wechat.PayData.EffectiveQrText);
+        Assert.EndsWith(alipay.OutTradeNo, alipay.PayData.EffectiveQrText);
+        Assert.Contains(list, order => order.OutTradeNo == wechat.OutTradeNo && order.Status == "0" && order.Fee == "0");
+        Assert.All(list, order => Assert.Equal("0", order.Status));
+        Assert.False(await MembershipStatusService.IsCurrentUserMemberAsync());
+        await Assert.ThrowsAsync<ApiBusinessException>(() => LegacyLoginApiClient.CreateWxUnifiedOrderAsync("no-such-product", ""));
+    }
+
+    [Fact]
+    public async Task Feedback_IsSubmittedAndAnEmptyOneRefused()
+    {
+        await AiComicDramaApiClient.SubmitComplaintAsync("按钮点不动", "13800000000", new[] { " http://a/1.png ", "" });
+
+        await Assert.ThrowsAsync<ApiBusinessException>(() => AiComicDramaApiClient.SubmitComplaintAsync(" ", null, Array.Empty<string>()));
+    }
+
+    [Fact]
+    public async Task GrayControl_RefreshKeepsTheFlags()
+    {
+        await GrayControlService.RefreshAsync();
+
+        Assert.Equal("1", GrayControlService.Current?.Data?.IsShowWechatPay);
+    }
+
+    [Fact]
+    public async Task Update_NoneUntilAForcedReleaseIsPublished()
+    {
+        Assert.Null(await AppUpdateService.CheckForUpdateAsync());
+        await new HttpClient().PostAsJsonAsync(server.ServerUrl + "/stub/release", new { version = "99.0.0", force = true });
+
+        var update = await AppUpdateService.CheckForUpdateAsync();
+        var target = AppUpdateService.GetDefaultUpdatePackagePath(update!);
+        await AppUpdateService.DownloadUpdateAsync(target);
+
+        Assert.True(update!.IsForced);
+        Assert.Equal("99.0.0", update.VersionText);
+        Assert.True(new FileInfo(target).Length > 4096);
+    }
+}
