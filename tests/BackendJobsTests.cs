@@ -61,6 +61,7 @@ public class BackendJobsTests
 
         Assert.Contains("星际旅行", script);
         Assert.True(chunks.Count > 1);
+        Assert.StartsWith("红色灯笼，", await AiScriptGenerationService.ExpandAssetPromptAsync("红色灯笼"));
         await Assert.ThrowsAsync<ApiBusinessException>(() => AiScriptGenerationService.GenerateScriptAsync(new AiScriptCreationOptions { WordCount = 300 }));
     }
 
@@ -176,6 +177,29 @@ public class BackendJobsTests
         Assert.Equal(server.ServerUrl + "/images/font-10011.png", fonts[0].ImageUrl);
         Assert.Equal("思源黑体, Microsoft YaHei UI", fonts[0].PreviewFontFamily);
         Assert.StartsWith(server.ServerUrl + "/images/subtitle-", preview);
+    }
+
+    [Fact]
+    public async Task VideoSettings_ListStylesAndSubtitleStyles()
+    {
+        var styles = await AiComicDramaApiClient.GetAiComicStyleTemplatesAsync();
+        var subtitleStyles = await AiComicDramaApiClient.GetSubtitleStyleOptionsAsync();
+
+        Assert.Equal(new[] { "1", "2" }, styles.Select(style => style.StyleId));
+        Assert.True(subtitleStyles[0].IsSelected);
+        Assert.Equal(0.2, subtitleStyles[0].OutlineRatio);
+    }
+
+    [Fact]
+    public async Task Settings_ReadsThePrivacyPolicyAddress()
+    {
+        Assert.Equal(server.ServerUrl + "/privacy.html", await AiComicDramaApiClient.GetPrivacyPolicyUrlAsync());
+    }
+
+    [Fact]
+    public async Task CustomerService_GivesItsQrCodeAddress()
+    {
+        Assert.Equal(server.ServerUrl + "/images/customer-service.png", await AppLauncherService.GetCustomerServiceQrCodeAsync());
     }
 
     [Fact]
