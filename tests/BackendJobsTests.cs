@@ -66,6 +66,30 @@ public class BackendJobsTests
     }
 
     [Fact]
+    public async Task AiScriptDialog_SendsTheChosenOptionsAndRestoresACustomStyle()
+    {
+        var dialog = new CyteVel.ViewModels.AiScriptCreationDialogViewModel();
+        dialog.SelectThemeCommand.Execute(dialog.ThemeOptions[2]);
+        dialog.MainPlot = " 侦探追查失踪案 ";
+        dialog.SelectStyleCommand.Execute(dialog.StyleOptions.Last());
+        dialog.CustomStyleText = " 黑色电影 ";
+        dialog.SelectWordCountCommand.Execute(dialog.WordCountOptions[1]);
+        var options = dialog.BuildOptions();
+        var script = await AiScriptGenerationService.GenerateScriptAsync(options);
+        var restored = new CyteVel.ViewModels.AiScriptCreationDialogViewModel();
+        restored.ApplyOptions(options);
+
+        Assert.Equal(dialog.ThemeOptions[2].Value, options.ScriptTheme);
+        Assert.Equal("侦探追查失踪案", options.MainPlot);
+        Assert.Equal("黑色电影", options.Style);
+        Assert.Equal(1000, options.WordCount);
+        Assert.Contains("（黑色电影）", script);
+        Assert.True(restored.IsCustomStyleSelected);
+        Assert.Equal("黑色电影", restored.CustomStyleText);
+        Assert.Equal(1000, restored.SelectedWordCount);
+    }
+
+    [Fact]
     public async Task CreateScript_ExtractsAssetsAndReportsStatus()
     {
         var bundle = await CreateScriptAsync();
