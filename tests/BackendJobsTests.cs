@@ -156,9 +156,9 @@ public class BackendJobsTests
         await AiComicDramaApiClient.MergeStoryboardVideoAsync(scriptId);
         var merged = await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
         await AiComicDramaApiClient.SubmitFinalVideoAsync(scriptId, "江边", true, new { fontCode = "10011" });
-        var work = (await AiComicDramaApiClient.GetWorksPageAsync(1, 80)).Items.First(item => item.ScriptId == scriptId);
+        var work = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.First(item => item.ScriptId == scriptId);
         await AiComicDramaApiClient.RenameWorkAsync(work.Id, "江边夜话");
-        var renamed = (await AiComicDramaApiClient.GetWorksPageAsync(1, 80)).Items.First(item => item.Id == work.Id);
+        var renamed = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.First(item => item.Id == work.Id);
         await AiComicDramaApiClient.DeleteWorkAsync(work.Id, renamed.TaskName);
 
         Assert.Contains("剧本状态不是合并完成", early.Message);
@@ -167,7 +167,7 @@ public class BackendJobsTests
         Assert.True(work.IsInProgress);
         Assert.True(renamed.IsReady);
         Assert.Equal("江边夜话", renamed.TaskName);
-        Assert.DoesNotContain((await AiComicDramaApiClient.GetWorksPageAsync(1, 80)).Items, item => item.Id == work.Id);
+        Assert.DoesNotContain((await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items, item => item.Id == work.Id);
     }
 
     [Fact]

@@ -454,7 +454,7 @@ public sealed class MainViewModel : ViewModelBase
         try
         {
             // Only the first 80 works of page 1 are searched for one that can still be edited.
-            var works = await AiComicDramaApiClient.GetWorksPageAsync(1, 80);
+            var works = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
             var pendingItem = works.Items.FirstOrDefault(item => item.CanContinueEdit);
             if (pendingItem == null)
             {

@@ -198,7 +198,7 @@ public sealed class WorksViewModel : ViewModelBase
             EmptyMessage = "正在加载作品...";
             // Requests page 1 with up to 80 items, so the list holds only what this single page
             // returns.
-            var result = await AiComicDramaApiClient.GetWorksPageAsync(1, 80, "fvid1201", false);
+            var result = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201", false);
             // Newest first by parsed CreateTime. OrderByDescending is stable, so works with equal
             // or unparsable times keep the server's order among themselves.
             var mergedItems = result.Items
@@ -262,7 +262,7 @@ public sealed class WorksViewModel : ViewModelBase
         try
         {
             AppLogger.Info($"WORKS_RUNNING_REFRESH_BEGIN. runningCount={runningIds.Length}, ids={string.Join(",", runningIds)}");
-            var result = await AiComicDramaApiClient.GetWorksPageAsync(1, 80, "fvid1201", false);
+            var result = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201", false);
             // ToDictionary throws on duplicate ids in the response. That exception lands in the
             // catch below, which stops polling.
             var itemById = result.Items.ToDictionary(item => item.Id, StringComparer.Ordinal);
