@@ -17,14 +17,12 @@ public enum ComicCreationMode
     Cancel
 }
 
-/// <summary>Create page steps: 1 script, 2 assets, 3 storyboard, 4 final video.</summary>
+/// <summary>Create page steps: 1 script, 2 assets, 3 storyboard, 4 final video; 0 before anything is submitted.</summary>
 public static class CreationStep
 {
     public const int NotSubmitted = 0;
     public const int InkOrTemplate = 1;
-    public const int Assets = 2;
     public const int Storyboard = 3;
-    public const int FinalVideo = 4;
 }
 
 /// <summary>Script status codes the server reports while storyboards and the final video are made.</summary>
@@ -35,12 +33,11 @@ public static class ScriptGenerationStage
     public const int StoryboardFailed = 12;
 }
 
-/// <summary>Asset tabs and asset types: 1 character, 2 scene, 3 prop.</summary>
+/// <summary>Asset tabs and asset types: 1 character, 2 scene (3 is prop).</summary>
 public static class AssetCategory
 {
     public const int Character = 1;
     public const int Scene = 2;
-    public const int Prop = 3;
 }
 
 public static class AssetType

@@ -70,8 +70,6 @@ public sealed class AppUpdateInfo
 /// <summary>Feature flags from the GrayControl command; data.isShowWechatPay "0" hides WeChat Pay.</summary>
 public sealed class GrayControlConfig
 {
-    public string? Code { get; set; }
-    public string? Msg { get; set; }
     public GrayControlData? Data { get; set; }
 }
 
