@@ -34,7 +34,10 @@ public sealed class StoryboardSceneItem : SelectableItem
     public string CoverImage { get => coverImage; set => SetProperty(ref coverImage, value); }
     public string VideoUrl { get => videoUrl; set => SetProperty(ref videoUrl, value); }
 
-    /// <summary>Scene status: 3 video ready, 2 generating, 4 failed, anything else waiting.</summary>
+    /// <summary>
+    /// Scene status as for assets: 3 video ready, 2 generating, 4 failed, anything else waiting; a
+    /// waiting scene that already carries a video counts as ready.
+    /// </summary>
     public int Status
     {
         get => status;
@@ -49,7 +52,7 @@ public sealed class StoryboardSceneItem : SelectableItem
         }
     }
 
-    public bool IsReady => Status == 3 || (Status != 4 && !string.IsNullOrWhiteSpace(VideoUrl));
+    public bool IsReady => Status == 3 || (Status is not (2 or 4) && !string.IsNullOrWhiteSpace(VideoUrl));
     public bool IsGenerating => Status == 2;
     public bool IsFailed => Status == 4;
 }
