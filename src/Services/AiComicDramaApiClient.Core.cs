@@ -304,9 +304,10 @@ public static partial class AiComicDramaApiClient
         string commandName,
         object param,
         CancellationToken cancellationToken,
-        string? keyOverride = null)
+        string? keyOverride = null,
+        string? urlOverride = null)
     {
-        var url = $"{BaseUrl}&a={AppConfig.AppId}&c={cCode}";
+        var url = urlOverride ?? $"{BaseUrl}&a={AppConfig.AppId}&c={cCode}";
         var body = new Dictionary<string, object>
         {
             ["Biz_APPID"] = AppConfig.AppId,
