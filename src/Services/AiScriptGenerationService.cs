@@ -407,7 +407,7 @@ public static class AiScriptGenerationService
         AppLogger.Info($"REQUEST_BASE_DATA. api={apiName}, c={cCode}, cmd={commandName}, base={RedactSecrets(baseInfoJson)}");
     }
 
-    private static AiBaseInfo CreateBaseInfo()
+    internal static AiBaseInfo CreateBaseInfo()
     {
         var sha1 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(AppConfig.AppId))).ToLowerInvariant();
         var session = AuthSessionService.Current;
@@ -472,7 +472,7 @@ public static class AiScriptGenerationService
         public string Platform { get; set; } = string.Empty;
     }
 
-    private sealed class AiBaseInfo
+    internal sealed class AiBaseInfo
     {
         [System.Text.Json.Serialization.JsonPropertyName("apiversion")]
         public int ApiVersion { get; set; }
