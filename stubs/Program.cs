@@ -20,6 +20,7 @@ var backend = new Backend();
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
 app.MapGet("/", () => "CyteVel stand-in backend");
+app.MapGet("/privacy.html", () => Results.Content("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>隐私政策</title></head><body><h1>隐私政策</h1><p>本服务为测试替身，不收集个人信息。</p></body></html>", "text/html; charset=utf-8"));
 
 // Legacy (DES with a device-derived key, device id in "d") and ssl-biz (DES with sqx{c}{appId}).
 app.MapPost("/api/api.php", async (HttpContext context) =>

@@ -22,6 +22,9 @@ public class BackendJobsTests
     private static async Task<ComicAssetBundle> CreateScriptAsync() =>
         await AiComicDramaApiClient.ExtractScriptAssetsAsync(Script, "日漫", "日式动画", "9:16", 1);
 
+    private static async Task<int> PointsLeftAsync() =>
+        int.Parse((await LegacyLoginApiClient.GetUserRightsAsync()).NumberDetail[0].RemainingFree);
+
     [Fact]
     public async Task Home_ListsCategoriesAndMapsSamples()
     {
@@ -112,6 +115,7 @@ public class BackendJobsTests
         await AiComicDramaApiClient.UpdateAssetAsync(added.Id, "宫灯", "", "红色宫灯");
         var drawn = await AiComicDramaApiClient.DrawAssetImageAsync(added.Id);
         var props = (await AiComicDramaApiClient.GetAssetStoreListAsync(bundle.ScriptId, 3)).Props;
+        var folder = (await AiComicDramaApiClient.GetScriptAssetFoldersAsync(1, 50)).Items.First(item => item.Id == bundle.ScriptId);
         await AiComicDramaApiClient.DeleteAssetAsync(added.Id);
 
         Assert.Equal("Pending", added.Status);
@@ -119,6 +123,7 @@ public class BackendJobsTests
         Assert.Equal("宫灯", drawn.Name);
         Assert.StartsWith(server.ServerUrl + "/images/", drawn.ImageUrl);
         Assert.Contains(props, item => item.Name == "宫灯" && item.ImageUrl == drawn.ImageUrl);
+        Assert.Equal(drawn.ImageUrl, folder.CoverUrl);
         Assert.DoesNotContain((await AiComicDramaApiClient.GetAssetStoreListAsync(bundle.ScriptId)).Props, item => item.Id == added.Id);
     }
 
@@ -139,6 +144,7 @@ public class BackendJobsTests
         Assert.Equal(4, submitted.TotalCount);
         Assert.All(ready, scene => Assert.True(scene.IsReady));
         Assert.Contains(ready[1].RelationAssets, asset => asset.AssetName == "阿明" && asset.AssetType == 1);
+        Assert.Equal("江边小镇", ready[0].SceneNames);
         Assert.Equal(ready[0].VideoUrl, Assert.Single(history).VideoUrl);
     }
 
@@ -147,11 +153,13 @@ public class BackendJobsTests
     {
         var scriptId = (await CreateScriptAsync()).ScriptId;
         await AiComicDramaApiClient.GenerateStoryboardAsync(scriptId, "1");
-        await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
+        var storyboarded = await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
         var scenes = await AiComicDramaApiClient.GetStoryboardVideoListAsync(scriptId);
         await AiComicDramaApiClient.BatchSubmitVideoGenerationAsync(scenes.Select(scene => scene.StoryboardId).ToArray());
         await AiComicDramaApiClient.GetStoryboardVideoListAsync(scriptId);
 
+        // The create page reads 8 as "merged" and then skips the merge request.
+        Assert.NotEqual(8, storyboarded.Status);
         var early = await Assert.ThrowsAsync<ApiBusinessException>(() => AiComicDramaApiClient.SubmitFinalVideoAsync(scriptId, "江边", false, null));
         await AiComicDramaApiClient.MergeStoryboardVideoAsync(scriptId);
         var merged = await AiComicDramaApiClient.GetScriptStatusAsync(scriptId);
@@ -175,9 +183,25 @@ public class BackendJobsTests
     {
         var result = await AiComicDramaApiClient.SubmitAutoComicCreationAsync(Script, "日漫", "日式动画", "9:16", 1);
         var running = await AiComicDramaApiClient.GetRunningWorksAsync(new[] { result.TaskId });
+        var listed = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.Single(item => item.ScriptId == result.ScriptId);
 
         Assert.Equal("场景：江边小镇", result.WorkName);
         Assert.Equal(result.ScriptId, Assert.Single(running).ScriptId);
+        Assert.Equal(result.TaskId, listed.TaskId);
+        Assert.False(listed.CanContinueEdit);
+    }
+
+    [Fact]
+    public async Task ContinueEditing_ListsAScriptWithoutFinalVideoAndReopensIt()
+    {
+        var bundle = await CreateScriptAsync();
+        var work = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.Single(item => item.ScriptId == bundle.ScriptId);
+        var detail = await AiComicDramaApiClient.GetScriptDetailByTaskIdAsync(work.TaskId);
+        var assets = await AiComicDramaApiClient.GetAssetStoreListAsync(detail.Id, null);
+
+        Assert.True(work.CanContinueEdit);
+        Assert.Equal(bundle.ScriptId, detail.Id);
+        Assert.Equal(bundle.Characters.Select(item => item.Id), assets.Characters.Select(item => item.Id));
     }
 
     [Fact]
@@ -217,7 +241,10 @@ public class BackendJobsTests
     [Fact]
     public async Task Settings_ReadsThePrivacyPolicyAddress()
     {
-        Assert.Equal(server.ServerUrl + "/privacy.html", await AiComicDramaApiClient.GetPrivacyPolicyUrlAsync());
+        var address = await AiComicDramaApiClient.GetPrivacyPolicyUrlAsync();
+
+        Assert.Equal(server.ServerUrl + "/privacy.html", address);
+        Assert.Contains("隐私政策", await new HttpClient().GetStringAsync(address));
     }
 
     [Fact]
@@ -227,10 +254,32 @@ public class BackendJobsTests
     }
 
     [Fact]
-    public async Task Points_CalculatedFromTheAction()
+    public async Task Points_ChargedAsQuoted()
     {
-        Assert.Equal(4, await AiComicDramaApiClient.CalculatePointsAsync(0, 2, 0, 0, 0, ""));
-        Assert.Equal(12, await AiComicDramaApiClient.CalculatePointsAsync(0, 0, 0, 0, 12, "S1"));
+        var bundle = await CreateScriptAsync();
+        await AiComicDramaApiClient.GenerateStoryboardAsync(bundle.ScriptId, "1");
+        await AiComicDramaApiClient.GetScriptStatusAsync(bundle.ScriptId);
+        var spent = new List<int>();
+        async Task ChargeAsync(Func<Task> action)
+        {
+            var before = await PointsLeftAsync();
+            await action();
+            spent.Add(before - await PointsLeftAsync());
+        }
+
+        var image = server.ServerUrl + "/images/ref.png";
+        await ChargeAsync(() => AiComicDramaApiClient.DrawAssetImageWithReferencesAsync(bundle.Characters[0].Id, "少年", new[] { image, image }));
+        await ChargeAsync(() => AiComicDramaApiClient.GenerateStoryboardAsync(bundle.ScriptId, "1"));
+        await AiComicDramaApiClient.GetScriptStatusAsync(bundle.ScriptId);
+        var scenes = await AiComicDramaApiClient.GetStoryboardVideoListAsync(bundle.ScriptId);
+        await ChargeAsync(() => AiComicDramaApiClient.BatchSubmitVideoGenerationAsync(scenes.Select(scene => scene.StoryboardId).ToArray()));
+
+        Assert.Equal(new[]
+        {
+            await AiComicDramaApiClient.CalculatePointsAsync(0, 0, 2, 0, 0, ""),
+            await AiComicDramaApiClient.CalculatePointsAsync(Script.Length, 0, 0, 0, 0, ""),
+            await AiComicDramaApiClient.CalculatePointsAsync(0, 0, 0, 0, scenes.Sum(scene => scene.DurationSeconds), bundle.ScriptId)
+        }, spent);
     }
 
     [Fact]
@@ -259,13 +308,15 @@ public class BackendJobsTests
         var after = await LegacyLoginApiClient.GetUserRightsAsync();
         var spent = await LegacyLoginApiClient.GetUserRightRecordsAsync("expend", 1, 50);
         var granted = await LegacyLoginApiClient.GetUserRightRecordsAsync("add", 1, 50);
+        var firstOnly = await LegacyLoginApiClient.GetUserRightRecordsAsync("expend", 1, 1);
 
         Assert.False(MembershipStatusService.IsMember(after));
         Assert.False(await MembershipStatusService.IsCurrentUserMemberAsync());
         Assert.Equal("未开通会员", MembershipStatusService.BuildMembershipText(after));
         Assert.Equal(int.Parse(before.NumberDetail[0].RemainingFree) - 2, int.Parse(after.NumberDetail[0].RemainingFree));
         Assert.Equal("AI生图：阿明", spent.Records[0].Desc);
-        Assert.Equal("100", Assert.Single(granted.Records).Quantity);
+        Assert.Equal("500", Assert.Single(granted.Records).Quantity);
+        Assert.Equal("AI生图：阿明", Assert.Single(firstOnly.Records).Desc);
     }
 
     [Fact]
@@ -279,8 +330,9 @@ public class BackendJobsTests
 
         Assert.StartsWith("weixin://", wechat.PayData.EffectiveQrText);
         Assert.EndsWith(alipay.OutTradeNo, alipay.PayData.EffectiveQrText);
-        Assert.Contains(list, order => order.OutTradeNo == wechat.OutTradeNo && order.Status == "0" && order.Fee == "0");
-        Assert.All(list, order => Assert.Equal("0", order.Status));
+        // "1" is the code the orders window shows as unpaid (待支付).
+        Assert.Contains(list, order => order.OutTradeNo == wechat.OutTradeNo && order.Status == "1" && order.Fee == "0");
+        Assert.All(list, order => Assert.Equal("1", order.Status));
         Assert.False(await MembershipStatusService.IsCurrentUserMemberAsync());
         await Assert.ThrowsAsync<ApiBusinessException>(() => LegacyLoginApiClient.CreateWxUnifiedOrderAsync("no-such-product", ""));
     }

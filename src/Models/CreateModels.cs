@@ -9,12 +9,13 @@ using CyteVel.ViewModels;
 
 namespace CyteVel.Models;
 
+/// <summary>Cancel is what the mode dialog returns when closed; it is None, the value callers stop on.</summary>
 public enum ComicCreationMode
 {
     None,
     AutoAgent,
     Professional,
-    Cancel
+    Cancel = None
 }
 
 /// <summary>Create page steps: 1 script, 2 assets, 3 storyboard, 4 final video; 0 before anything is submitted.</summary>
@@ -25,12 +26,15 @@ public static class CreationStep
     public const int Storyboard = 3;
 }
 
-/// <summary>Script status codes the server reports while storyboards and the final video are made.</summary>
+/// <summary>
+/// Script status codes the server reports while storyboards are made. They differ from the
+/// final-video merge codes the create page reads as literals (7 merging, 8 merged, 12 failed).
+/// </summary>
 public static class ScriptGenerationStage
 {
-    public const int StoryboardGenerating = 7;
-    public const int StoryboardGenerated = 8;
-    public const int StoryboardFailed = 12;
+    public const int StoryboardGenerating = 5;
+    public const int StoryboardGenerated = 6;
+    public const int StoryboardFailed = 9;
 }
 
 /// <summary>Asset tabs and asset types: 1 character, 2 scene (3 is prop).</summary>

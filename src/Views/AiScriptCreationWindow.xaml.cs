@@ -359,7 +359,7 @@ namespace CyteVel.Views
             // While this dialog is visible the toast attaches to it; otherwise it goes to the
             // owner or the main window.
             Window owner = IsVisible ? this : Owner ?? Application.Current.MainWindow;
-            ToastWindow toast = new ToastWindow(message, owner, centerInOwner: true);
+            ToastWindow toast = new ToastWindow(message, owner, showCloseButton: true);
             toast.Show();
         }
 

@@ -21,7 +21,7 @@ namespace CyteVel.Views;
 
 public partial class CustomerServiceWindow : Window, INotifyPropertyChanged
 {
-    private const string FallbackCustomerServiceQrCodeUrl = "https://assets.example/qrcode/customer-service.jpg";
+    private static readonly string FallbackCustomerServiceQrCodeUrl = AppConfig.ResolveServerUrl("https://assets.example/qrcode/customer-service.jpg");
     /// <summary>
     /// Static, so every window instance shares one client and its connections instead of creating
     /// one per download.

@@ -35,7 +35,7 @@ namespace CyteVel.Views;
 public partial class MembershipPurchaseWindow : Window, INotifyPropertyChanged
 {
     private const string MembershipAgreementUrl = "https://www.vendor.example/newapp/default/#/vipAgreement/xz";
-    private const string LegacyLoginPromptQrImagePath = "C:/Users/User/Desktop/Project/app/Assets/Images/Vip/ercode.png";
+    private const string LegacyLoginPromptQrImagePath = "pack://application:,,,/Assets/Images/Vip/ercode.png";
     private const string FallbackCouponId = "166";
     private const int FallbackCouponDiscountAmount = 100;
     /// <summary>

@@ -3,7 +3,8 @@
  * positions the popup and starts the timer. UpdateMessage swaps the text, repositions the popup
  * and restarts the countdown, so repeated notices keep one window alive. The popup is centred
  * horizontally over the owner, or over the screen work area when there is no owner. Vertically it
- * sits 74 units below the top, or is fully centred when centerInOwner is set.
+ * sits 74 units below the top, or is fully centred when centerInOwner is set. showCloseButton adds
+ * a close button so the notice can also be dismissed before the timer.
  */
 using System;
 using System.Windows;
@@ -20,12 +21,13 @@ public partial class ToastWindow : Window
 
     private readonly bool centerInOwner;
 
-    public ToastWindow(string message, Window? owner = null, bool centerInOwner = false)
+    public ToastWindow(string message, Window? owner = null, bool centerInOwner = false, bool showCloseButton = false)
     {
         InitializeComponent();
         Owner = owner;
         this.centerInOwner = centerInOwner;
         MessageTextBlock.Text = message;
+        CloseButton.Visibility = showCloseButton ? Visibility.Visible : Visibility.Collapsed;
 
         Loaded += ToastWindow_Loaded;
         closeTimer.Tick += CloseTimer_Tick;
@@ -37,6 +39,8 @@ public partial class ToastWindow : Window
         PositionNearOwner();
         RestartTimer();
     }
+
+    private void CloseButton_OnClick(object sender, RoutedEventArgs e) => Close();
 
     private void CloseTimer_Tick(object? sender, EventArgs e)
     {
