@@ -166,8 +166,10 @@ public class BackendJobsTests
         await AiComicDramaApiClient.SubmitFinalVideoAsync(scriptId, "江边", true, new { fontCode = "10011" });
         var work = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.First(item => item.ScriptId == scriptId);
         await AiComicDramaApiClient.RenameWorkAsync(work.Id, "江边夜话");
-        var renamed = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.First(item => item.Id == work.Id);
+        var before = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
+        var renamed = before.Items.First(item => item.Id == work.Id);
         await AiComicDramaApiClient.DeleteWorkAsync(work.Id, renamed.TaskName);
+        var after = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
 
         Assert.Contains("剧本状态不是合并完成", early.Message);
         Assert.Equal(8, merged.Status);
@@ -175,20 +177,26 @@ public class BackendJobsTests
         Assert.True(work.IsInProgress);
         Assert.True(renamed.IsReady);
         Assert.Equal("江边夜话", renamed.TaskName);
-        Assert.DoesNotContain((await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items, item => item.Id == work.Id);
+        Assert.DoesNotContain(after.Items, item => item.ScriptId == scriptId);
+        Assert.Equal(before.Total - 1, after.Total);
     }
 
     [Fact]
-    public async Task AutoCreation_SubmitsScriptAsRunningWork()
+    public async Task AutoCreation_SubmitsScriptAsRunningWorkThatCanBeDeleted()
     {
         var result = await AiComicDramaApiClient.SubmitAutoComicCreationAsync(Script, "日漫", "日式动画", "9:16", 1);
         var running = await AiComicDramaApiClient.GetRunningWorksAsync(new[] { result.TaskId });
-        var listed = (await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201")).Items.Single(item => item.ScriptId == result.ScriptId);
+        var before = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
+        var listed = before.Items.Single(item => item.ScriptId == result.ScriptId);
+        await AiComicDramaApiClient.DeleteWorkAsync(listed.Id, listed.TaskName);
+        var after = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
 
         Assert.Equal("场景：江边小镇", result.WorkName);
         Assert.Equal(result.ScriptId, Assert.Single(running).ScriptId);
         Assert.Equal(result.TaskId, listed.TaskId);
         Assert.False(listed.CanContinueEdit);
+        Assert.DoesNotContain(after.Items, item => item.ScriptId == result.ScriptId);
+        Assert.Equal(before.Total - 1, after.Total);
     }
 
     [Fact]
