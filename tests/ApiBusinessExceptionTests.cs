@@ -21,4 +21,11 @@ public class ApiBusinessExceptionTests
         Assert.Equal("请求失败，请稍后重试。", new ApiBusinessException("1", "  ").Message);
         Assert.Equal("请求失败，请稍后重试。", new ApiBusinessException("1", "code=500").Message);
     }
+
+    [Fact]
+    public void Message_KeepsTheWordCodeInASentenceAndRewritesTheServerErrorWording()
+    {
+        Assert.Equal("Enter the code sent to your phone", new ApiBusinessException("1", "Enter the code sent to your phone").Message);
+        Assert.Equal("请求失败，请稍后重试。", new ApiBusinessException("1", "服务端返回错误，code=500").Message);
+    }
 }

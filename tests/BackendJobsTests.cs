@@ -1,7 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using CyteVel.Models;
+using CyteVel.Commands;
 using CyteVel.Services;
+using CyteVel.ViewModels;
 using Xunit;
 
 namespace CyteVel.Tests;
@@ -54,6 +56,47 @@ public class BackendJobsTests
         Assert.All(page.Items, item => Assert.Equal(types.Categories[0].TypeId, item.TypeId));
         Assert.Contains(collected.Items, item => item.Id == resource.Id && item.IsCollected);
         Assert.DoesNotContain((await AiComicDramaApiClient.GetComicDramaResourceCollectionsAsync(1)).Items, item => item.Id == resource.Id);
+    }
+
+    [Fact]
+    public async Task AssetPicker_PagesTheLibraryAndAsksAgainForAPageThatFailed()
+    {
+        var picker = new AssetPickerViewModel(1, string.Empty);
+        await picker.InitializeAsync();
+        var firstPage = picker.Items.Count;
+        AuthSessionService.Clear();
+        await ((AsyncRelayCommand)picker.LoadMoreCommand).ExecuteAsync(null);
+        await AuthSessionService.EnsureLoggedInAsync();
+        await ((AsyncRelayCommand)picker.LoadMoreCommand).ExecuteAsync(null);
+
+        Assert.Equal(20, firstPage);
+        Assert.Equal(25, picker.Items.Select(item => item.Id).Distinct().Count());
+        Assert.False(picker.CanLoadMore);
+    }
+
+    [Fact]
+    public async Task AssetCenter_OpensAFolderAndGoesBackToTheList()
+    {
+        var bundle = await CreateScriptAsync();
+        var center = new MyAssetsViewModel();
+        while (center.IsBusy)
+        {
+            await Task.Delay(20);
+        }
+
+        await ((AsyncRelayCommand)center.OpenAssetFolderCommand).ExecuteAsync(new ScriptAssetFolder { Id = bundle.ScriptId });
+        var characters = center.DetailAssets.Count;
+        center.SelectDetailTabCommand.Execute(center.DetailTabs.Single(tab => tab.Key == "storyboard"));
+        var emptyStoryboards = center.ShowDetailEmptyState;
+        var raised = new List<string?>();
+        center.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        center.BackToFoldersCommand.Execute(null);
+
+        Assert.Equal(bundle.Characters.Count, characters);
+        Assert.True(emptyStoryboards);
+        Assert.True(center.ShowAssetFolderList);
+        Assert.False(center.ShowDetailEmptyState);
+        Assert.Contains(nameof(MyAssetsViewModel.ShowDetailEmptyState), raised);
     }
 
     [Fact]
@@ -188,6 +231,9 @@ public class BackendJobsTests
         var running = await AiComicDramaApiClient.GetRunningWorksAsync(new[] { result.TaskId });
         var before = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
         var listed = before.Items.Single(item => item.ScriptId == result.ScriptId);
+        var raised = new List<string?>();
+        listed.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        listed.TaskProgress = "45%";
         await AiComicDramaApiClient.DeleteWorkAsync(listed.Id, listed.TaskName);
         var after = await AiComicDramaApiClient.GetWorkPageAsync(1, 80, "fvid1201");
 
@@ -195,6 +241,7 @@ public class BackendJobsTests
         Assert.Equal(result.ScriptId, Assert.Single(running).ScriptId);
         Assert.Equal(result.TaskId, listed.TaskId);
         Assert.False(listed.CanContinueEdit);
+        Assert.Contains(nameof(WorkListItem.OverlayText), raised);
         Assert.DoesNotContain(after.Items, item => item.ScriptId == result.ScriptId);
         Assert.Equal(before.Total - 1, after.Total);
     }

@@ -140,7 +140,7 @@ public sealed class WorkListItem : ViewModelBase
 
     /// <summary>
     /// TaskProgress, QueueNum and EstimatedDuration all feed ProgressText, so each setter
-    /// re-announces it.
+    /// re-announces it; TaskProgress also feeds OverlayText.
     /// </summary>
     public string TaskProgress
     {
@@ -150,6 +150,7 @@ public sealed class WorkListItem : ViewModelBase
             if (SetProperty(ref taskProgress, value))
             {
                 OnPropertyChanged(nameof(ProgressText));
+                OnPropertyChanged(nameof(OverlayText));
             }
         }
     }

@@ -713,7 +713,8 @@ public static partial class AiComicDramaApiClient
 
     /// <summary>
     /// Reads a script by id with an optional task id, sending a blank task id as null. Id prefers
-    /// ScriptId, then Id, then the input, and a missing TaskId falls back to scriptId.
+    /// ScriptId, then Id, then the input, and a missing TaskId falls back to the task id sent, or
+    /// empty.
     /// </summary>
     public static async Task<ScriptStatusResult> GetScriptDetailAsync(
         string scriptId,
@@ -744,7 +745,7 @@ public static partial class AiComicDramaApiClient
         return new ScriptStatusResult
         {
             Id = data.ScriptId ?? data.Id ?? scriptId,
-            TaskId = data.TaskId ?? scriptId,
+            TaskId = data.TaskId ?? requestTaskId ?? string.Empty,
             Status = data.Status,
             StatusDescription = data.StatusDescription ?? string.Empty,
             MergedUrl = data.MergedUrl ?? string.Empty,

@@ -41,13 +41,14 @@ public sealed class ApiBusinessException : InvalidOperationException
             RegexOptions.IgnoreCase);
         clean = Regex.Replace(
             clean,
-            @"\s*(错误码|错误代码|code|errcode)\s*[:：=：-]?\s*[-\w]+\s*",
-            string.Empty,
-            RegexOptions.IgnoreCase);
-        clean = Regex.Replace(
-            clean,
             @"服务端返回错误，?\s*code\s*=\s*[-\w]+[，,。.；;]?\s*",
             "请求失败，请稍后重试。",
+            RegexOptions.IgnoreCase);
+        // Later in the text a label counts only with a separator, so "the code sent" stays.
+        clean = Regex.Replace(
+            clean,
+            @"\s*(错误码|错误代码|code|errcode)\s*[:：=：-]\s*[-\w]+\s*",
+            string.Empty,
             RegexOptions.IgnoreCase);
         // Removes whole-word identifiers such as "TW-42" anywhere in the text.
         clean = Regex.Replace(clean, @"\bTW-\d+\b", string.Empty, RegexOptions.IgnoreCase);

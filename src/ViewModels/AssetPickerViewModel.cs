@@ -715,7 +715,8 @@ public sealed class AssetPickerViewModel : ViewModelBase
 
     /// <summary>
     /// Advances the page of whichever paged list is showing, then loads it in append mode; an
-    /// opened work folder is never paged.
+    /// opened work folder is never paged. A page that added nothing, such as a failed request,
+    /// is stepped back, so the next load asks for it again.
     /// </summary>
     private async Task LoadMoreAsync()
     {
@@ -724,10 +725,16 @@ public sealed class AssetPickerViewModel : ViewModelBase
             return;
         }
 
+        var loadedCount = Items.Count;
         if (activeSourceTab == 0 && Items.Count < materialTotal)
         {
             materialPage++;
             await LoadMaterialAsync(false);
+            if (Items.Count == loadedCount)
+            {
+                materialPage--;
+            }
+
             return;
         }
 
@@ -735,6 +742,10 @@ public sealed class AssetPickerViewModel : ViewModelBase
         {
             scriptPage++;
             await LoadScriptFoldersAsync(false);
+            if (Items.Count == loadedCount)
+            {
+                scriptPage--;
+            }
         }
     }
 

@@ -976,10 +976,14 @@ namespace CyteVel.ViewModels
             }
 
             // When the session is not logged in, the login flow is awaited before the collection
-            // request is sent.
+            // request is sent, which is sent only once a session is signed in.
             if (AuthSessionService.Current?.IsLoggedIn != true)
             {
                 await AuthSessionService.EnsureLoggedInAsync();
+                if (AuthSessionService.Current?.IsLoggedIn != true)
+                {
+                    return;
+                }
             }
 
             try

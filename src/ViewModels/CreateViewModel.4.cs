@@ -45,8 +45,10 @@ namespace CyteVel.ViewModels
             var session = AuthSessionService.Current;
             if (session == null || !session.IsLoggedIn)
             {
-                // The awaited login prompt runs before any step logic.
+                // The awaited login prompt runs before any step logic, which needs a signed-in
+                // session.
                 await AuthSessionService.EnsureLoggedInAsync();
+                if (AuthSessionService.Current?.IsLoggedIn != true) { return; }
             }
 
             // The mode choice is offered only on step 1 and only before any characters exist. A

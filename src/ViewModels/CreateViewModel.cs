@@ -513,15 +513,17 @@ namespace CyteVel.ViewModels
                 if (SetProperty(ref selectedAsset, value))
                 {
                     EnsureReferenceImages(value);
+                    // Read before AssetDescription writes the shown text back into the item.
+                    var description = value?.Description;
                     AssetName = value?.Name ?? string.Empty;
                     AssetAlias = value?.Alias ?? string.Empty;
                     // Only the character tab shows the description through
                     // StripVoiceNameFromDescription; other tabs show it as stored, with null
                     // turned into an empty string.
                     AssetDescription = CurrentAssetTab == 1
-                        ? StripVoiceNameFromDescription(value?.Description)
-                        : value?.Description ?? string.Empty;
-                    VoiceName = ExtractVoiceName(value?.Description);
+                        ? StripVoiceNameFromDescription(description)
+                        : description ?? string.Empty;
+                    VoiceName = ExtractVoiceName(description);
                     // Runs after the editor fields already hold the new asset's values.
                     CaptureSelectedAssetSnapshot();
                     OnPropertyChanged(nameof(SelectedAssetDescriptionLength));

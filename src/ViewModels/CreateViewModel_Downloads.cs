@@ -309,7 +309,8 @@ public sealed partial class CreateViewModel : ViewModelBase
     /// <summary>
     /// Concurrent callers share the load already in flight and get the same task, so a later
     /// caller's token is ignored; the core method clears the field in its finally block so that the
-    /// next call after completion loads again.
+    /// next call after completion loads again. A load that finished before returning here is not
+    /// kept, since its finally block has already run.
     /// </summary>
     public Task LoadStyleOptionsAsync(CancellationToken cancellationToken = default)
     {
@@ -318,8 +319,9 @@ public sealed partial class CreateViewModel : ViewModelBase
             return loadStyleOptionsTask;
         }
 
-        loadStyleOptionsTask = LoadStyleOptionsCoreAsync(cancellationToken);
-        return loadStyleOptionsTask;
+        var task = LoadStyleOptionsCoreAsync(cancellationToken);
+        loadStyleOptionsTask = task.IsCompleted ? null : task;
+        return task;
     }
 
     /// <summary>

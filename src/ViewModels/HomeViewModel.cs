@@ -375,7 +375,15 @@ namespace CyteVel.ViewModels
                 // The page counter advances only after the request succeeds, so after a failure
                 // the next scroll asks for the same page again.
                 var nextPage = _currentSamplePage + 1;
-                var page = await AiComicDramaApiClient.GetSamplesAsync(_currentCategory.TypeId, nextPage, SamplePageSize);
+                var category = _currentCategory;
+                var page = await AiComicDramaApiClient.GetSamplesAsync(category.TypeId, nextPage, SamplePageSize);
+                // A category switch or refresh started meanwhile owns the list, so this page is
+                // dropped.
+                if (!ReferenceEquals(category, _currentCategory) || IsLoading)
+                {
+                    return;
+                }
+
                 foreach (var sample in page)
                 {
                     Samples.Add(sample);
@@ -546,10 +554,15 @@ namespace CyteVel.ViewModels
                 return;
             }
 
-            // The login prompt is awaited first, and the create flow continues after it returns.
+            // The login prompt is awaited first, and the create flow continues only when it leaves
+            // a signed-in session.
             if (AuthSessionService.Current?.IsLoggedIn != true)
             {
                 await AuthSessionService.EnsureLoggedInAsync();
+                if (AuthSessionService.Current?.IsLoggedIn != true)
+                {
+                    return;
+                }
             }
 
             try
@@ -934,6 +947,9 @@ namespace CyteVel.ViewModels
             {
                 AppLogger.Error($"LoadSamplesForCategoryAsync failed. typeId={category.TypeId}, name={category.Name}", ex);
                 StatusMessage = $"加载“{category.Name}”失败：" + ex.Message;
+                // The cards on screen are not this category's first page, so no later page is
+                // appended to them.
+                HasMoreSamples = false;
             }
             finally
             {

@@ -155,6 +155,7 @@ public sealed class MyAssetsViewModel : ViewModelBase
                 OnPropertyChanged(nameof(ShowAssetFolderList));
                 OnPropertyChanged(nameof(ShowFavoritesPanel));
                 OnPropertyChanged(nameof(ShowAssetEmptyState));
+                OnPropertyChanged(nameof(ShowDetailEmptyState));
                 OnPropertyChanged(nameof(IsDetailAssetTab));
                 OnPropertyChanged(nameof(IsDetailStoryboardTab));
                 backToFoldersCommand.RaiseCanExecuteChanged();

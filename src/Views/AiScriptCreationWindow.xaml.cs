@@ -140,19 +140,20 @@ namespace CyteVel.Views
             if (viewModel.IsShowingResult)
             {
                 // Prefers the text kept from the last successful generation and falls back to the
-                // view model's result text; if both are blank, the dialog stays open.
+                // view model's result text; if both are blank, or the last generation failed and
+                // left no GeneratedResult, the dialog stays open.
                 string resultScript = string.IsNullOrWhiteSpace(GeneratedScript)
                     ? viewModel.ResultScript
                     : GeneratedScript;
-                if (string.IsNullOrWhiteSpace(resultScript))
+                if (GeneratedResult == null || string.IsNullOrWhiteSpace(resultScript))
                 {
                     ShowToast("剧本生成未完成或已失败，请重新生成后再使用。");
                     return;
                 }
 
                 GeneratedScript = resultScript;
-                // Built here only when no generation in this window succeeded, using the options
-                // now in the editor.
+                // The check above already needs a GeneratedResult from a successful generation;
+                // one would be built here from the options now in the editor.
                 if (GeneratedResult == null)
                 {
                     GeneratedResult = new AiScriptGenerationResult
@@ -200,10 +201,14 @@ namespace CyteVel.Views
 
             if (AuthSessionService.Current?.IsLoggedIn != true)
             {
-                // The returned session is not inspected, and this await sits outside the try
-                // below, so a failure here leaves through the async void click handler to the
-                // dispatcher handler in App.
+                // This await sits outside the try below, so a failure here leaves through the
+                // async void click handler to the dispatcher handler in App; without a signed-in
+                // session afterwards nothing is generated.
                 await AuthSessionService.EnsureLoggedInAsync();
+                if (AuthSessionService.Current?.IsLoggedIn != true)
+                {
+                    return;
+                }
             }
 
             string validationMessage = ValidateInput();

@@ -138,15 +138,29 @@ namespace CyteVel.Views
                 .Take(remainingSlots)
                 .ToArray();
 
+            var unreadableCount = 0;
             foreach (var filePath in selectedFiles)
             {
-                // Each preview is decoded here, before its item is added to the collection.
-                Images.Add(new ComplaintImageItem(filePath, LoadImage(filePath)));
+                // Each preview is decoded here, before its item is added to the collection; a file
+                // that cannot be decoded is skipped and the rest are still added.
+                try
+                {
+                    Images.Add(new ComplaintImageItem(filePath, LoadImage(filePath)));
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error($"ComplaintReportWindow image load failed. path={filePath}", ex);
+                    unreadableCount++;
+                }
             }
 
             if (dialog.FileNames.Length > remainingSlots)
             {
                 StatusMessage = $"已达到最多 {MaxImageCount} 张限制，其余图片未加入。";
+            }
+            else if (unreadableCount > 0)
+            {
+                StatusMessage = $"{unreadableCount} 张图片无法读取，未加入。";
             }
             else
             {

@@ -64,10 +64,10 @@ public partial class HomeView : UserControl
     private async void RootScrollViewer_OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         AppLogger.Info($"RootScrollViewer_OnPreviewMouseWheel. delta={e.Delta}, verticalOffset={RootScrollViewer.VerticalOffset:F2}, isHandlingPullRefresh={isHandlingPullRefresh}, hasViewModel={DataContext is HomeViewModel}");
-        // Proceeds only for a negative wheel delta while the viewer is at offset 0 and no refresh
-        // is running; the event is not marked handled, so the wheel input still reaches the
-        // viewer.
-        if (e.Delta >= 0 || RootScrollViewer.VerticalOffset > 0 || isHandlingPullRefresh || DataContext is not HomeViewModel viewModel)
+        // Proceeds only for a positive wheel delta, an upward pull, while the viewer is at offset 0
+        // and no refresh is running; the event is not marked handled, so the wheel input still
+        // reaches the viewer.
+        if (e.Delta <= 0 || RootScrollViewer.VerticalOffset > 0 || isHandlingPullRefresh || DataContext is not HomeViewModel viewModel)
         {
             return;
         }

@@ -167,11 +167,22 @@ namespace CyteVel.Views
 
         /// <summary>
         /// Both the balance and the monthly spend are loaded before the two header notifications,
-        /// so the texts update together.
+        /// so the texts update together. A failed rights request is logged and leaves both as they
+        /// were.
         /// </summary>
         private async Task LoadRightsAsync()
         {
-            var response = await LegacyLoginApiClient.GetUserRightsAsync();
+            LegacyLoginApiClient.UserRightsInfo response;
+            try
+            {
+                response = await LegacyLoginApiClient.GetUserRightsAsync();
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("PointsWindow load rights failed.", ex);
+                return;
+            }
+
             // Only the entry whose SellGroup is "3" counts; if none is present the balance shows
             // 0.
             var numberDetail = response.NumberDetail.FirstOrDefault(item => item.SellGroup == "3");
