@@ -22,7 +22,7 @@ public enum ComicCreationMode
 public static class CreationStep
 {
     public const int NotSubmitted = 0;
-    public const int InkOrTemplate = 1;
+    public const int Script = 1;
     public const int Storyboard = 3;
 }
 

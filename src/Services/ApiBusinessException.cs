@@ -23,8 +23,7 @@ public sealed class ApiBusinessException : InvalidOperationException
 
     private static string BuildMessage(string code, string message, string detail)
     {
-        var cleanMessage = SanitizeUserFacingApiMessage(message);
-        return cleanMessage;
+        return SanitizeUserFacingApiMessage(message);
     }
 
     private static string SanitizeUserFacingApiMessage(string message)

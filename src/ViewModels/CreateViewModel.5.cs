@@ -38,7 +38,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         ScriptId = string.Empty;
         ScriptContent = string.Empty;
         CurrentAssetTab = AssetCategory.Character;
-        CurrentStep = CreationStep.InkOrTemplate;
+        CurrentStep = CreationStep.Script;
         CharacterItems.Clear();
         SceneItems.Clear();
         PropItems.Clear();

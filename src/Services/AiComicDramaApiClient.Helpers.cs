@@ -494,9 +494,9 @@ public static partial class AiComicDramaApiClient
         AppLogger.Info($"REQUEST_BASE_DATA. api={apiName}, c={cCode}, cmd={commandName}, base={baseJson}");
     }
 
-    private static void LogSpecificApiDiagnostics(string label, int cCode, string commandName, string value)
+    private static void LogAssetExtractionDiagnostics(string label, int cCode, string commandName, string value)
     {
-        if (!Is13201Request(cCode))
+        if (!IsAssetExtractionRequest(cCode))
         {
             return;
         }
@@ -537,12 +537,12 @@ public static partial class AiComicDramaApiClient
             $"STORYBOARD_VIDEO_GENERATION_FAILURE. stage={stage}, c={cCode}, cmd={commandName}, url={url}, urlParams={urlParams}, timestamp={timestamp}, requestBase={requestBaseJson}, requestParam={requestParamJson}, requestPayload={requestPayloadJson}, requestBodyBase64={requestBody}, httpStatus={httpStatus}, contentType={contentType}, responseRaw={responseRaw}, responseData={responseData}, detail={detail}");
     }
 
-    private static bool Is13201Request(int cCode)
+    private static bool IsAssetExtractionRequest(int cCode)
     {
         return cCode == 13201;
     }
 
-    private static void Log13201DirectRequest(
+    private static void LogAssetExtractionRequest(
         int cCode,
         string commandName,
         string url,
@@ -551,7 +551,7 @@ public static partial class AiComicDramaApiClient
         string requestParamJson,
         string payloadJson)
     {
-        if (!Is13201Request(cCode))
+        if (!IsAssetExtractionRequest(cCode))
         {
             return;
         }
@@ -560,7 +560,7 @@ public static partial class AiComicDramaApiClient
         AppLogger.Info($"API_13201_REQUEST_PARAMS cmd={commandName}, base={requestBaseJson}, param={requestParamJson}, payload={payloadJson}");
     }
 
-    private static void Log13201DirectResponse(
+    private static void LogAssetExtractionResponse(
         int cCode,
         string commandName,
         string code,
@@ -568,7 +568,7 @@ public static partial class AiComicDramaApiClient
         string message,
         JsonElement dataElement)
     {
-        if (!Is13201Request(cCode))
+        if (!IsAssetExtractionRequest(cCode))
         {
             return;
         }
@@ -602,7 +602,7 @@ public static partial class AiComicDramaApiClient
                 }
 
                 AppLogger.Info($"AiComicDramaApiClient new error decrypted. c={cCode}, cmd={commandName}, detailPreview={CreatePreview(decryptedRaw)}");
-                LogSpecificApiDiagnostics("RESPONSE_ERROR_DECRYPTED", cCode, commandName, decryptedRaw);
+                LogAssetExtractionDiagnostics("RESPONSE_ERROR_DECRYPTED", cCode, commandName, decryptedRaw);
                 return CreatePreview(decryptedRaw);
             }
 
