@@ -23,7 +23,9 @@ public static class CreationStep
 {
     public const int NotSubmitted = 0;
     public const int Script = 1;
+    public const int Assets = 2;
     public const int Storyboard = 3;
+    public const int FinalVideo = 4;
 }
 
 /// <summary>

@@ -686,19 +686,19 @@ namespace CyteVel.ViewModels
 
         private bool isMergeWaiting;
 
-        public bool IsStepOneVisible => CurrentStep == 1;
+        public bool IsStepOneVisible => CurrentStep == CreationStep.Script;
 
-        public bool IsStepTwoVisible => CurrentStep == 2;
+        public bool IsStepTwoVisible => CurrentStep == CreationStep.Assets;
 
-        public bool IsStepThreeVisible => CurrentStep == 3;
+        public bool IsStepThreeVisible => CurrentStep == CreationStep.Storyboard;
 
-        public bool IsStepFourVisible => CurrentStep == 4;
+        public bool IsStepFourVisible => CurrentStep == CreationStep.FinalVideo;
 
         /// <summary>
         /// Evaluates to true on every step after the first, whatever the asset tab, and false on
         /// step one.
         /// </summary>
-        public bool CanMovePrevious => CurrentStep > 1 || (CurrentStep == 2 && CurrentAssetTab > 1);
+        public bool CanMovePrevious => CurrentStep > CreationStep.Script || (CurrentStep == CreationStep.Assets && CurrentAssetTab > 1);
 
         public string CurrentAssetTitle => CurrentAssetTab switch
         {

@@ -38,7 +38,7 @@ namespace CyteVel.ViewModels
                 return;
             }
 
-            var manualPendingItems = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(CurrentAssetItems, NeedsManualAssetImageSetup));
+            var manualPendingItems = CurrentAssetItems.Where(NeedsManualAssetImageSetup).ToArray();
 
             // Only the first such manual item is selected and named in the prompt, even if several
             // are pending.
@@ -50,7 +50,7 @@ namespace CyteVel.ViewModels
                 return;
             }
 
-            CreateAssetItem[] pendingItems = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(CurrentAssetItems, NeedsAssetImageGeneration));
+            CreateAssetItem[] pendingItems = CurrentAssetItems.Where(NeedsAssetImageGeneration).ToArray();
             if (pendingItems.Length == 0)
             {
                 MessageBox.Show("所有" + CurrentAssetTitle + "都已有图片。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -83,7 +83,7 @@ namespace CyteVel.ViewModels
                 // Maps each pending item to its status before the Generating marks overwrite it.
                 // Entries are removed as items succeed, so at any moment the map holds only items
                 // whose old status may need restoring.
-                previousStatuses = System.Linq.Enumerable.ToDictionary(pendingItems, item => item, item => item.Status);
+                previousStatuses = pendingItems.ToDictionary(item => item, item => item.Status);
                 AppLogger.Info("CreatePage.DrawAssetImage batch start. assetTab=" + CurrentAssetTab + ", pendingCount=" + pendingItems.Length);
 
                 // All items are marked Generating up front, so the whole batch shows as in
@@ -100,11 +100,10 @@ namespace CyteVel.ViewModels
                     // The current text is pushed before each draw so the image is generated from
                     // it. The helper skips drafts and items without a server id.
                     await SyncAssetTextForGenerationAsync(item, CurrentAssetTab);
-                    CreateAssetItem assetToUpdate = item;
                     // Each request is awaited before the next starts. With three items, the third
                     // is requested only after the first two have returned and been handled.
                     CreateAssetItem updatedAsset = await AiComicDramaApiClient.DrawAssetImageAsync(item.Id);
-                    ApplyServerAsset(assetToUpdate, updatedAsset);
+                    ApplyServerAsset(item, updatedAsset);
                     // The editor fields show the selected asset, so they are refreshed only when
                     // the server has just updated that one.
                     if (item == SelectedAsset)
@@ -150,7 +149,7 @@ namespace CyteVel.ViewModels
 
                     // Each failed asset goes on its own line, as its display name followed by its
                     // id.
-                    string failedNames = string.Join(Environment.NewLine, System.Linq.Enumerable.Select(failedItems, createAssetItem => GetAssetDisplayName(createAssetItem) + "（ID：" + createAssetItem.Id + "）"));
+                    string failedNames = string.Join(Environment.NewLine, failedItems.Select(createAssetItem => GetAssetDisplayName(createAssetItem) + "（ID：" + createAssetItem.Id + "）"));
                     MessageBox.Show("批量生图失败，共有" + failedItems.Count + "项返回失败：" + Environment.NewLine + failedNames + Environment.NewLine + "接口：13203 drawAssetImg", "批量生成失败", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
@@ -522,7 +521,7 @@ namespace CyteVel.ViewModels
             string currentVoice = VoiceName;
             string currentImageUrl = SelectedAsset.ImageUrl;
             string currentStatus = SelectedAsset.Status;
-            string[] currentReferenceImages = System.Linq.Enumerable.ToArray(SelectedAsset.ReferenceImages);
+            string[] currentReferenceImages = SelectedAsset.ReferenceImages.ToArray();
             VideoSettingsOptions videoOptions = BuildVideoSettingsOptions();
             string apiRatio = MapRatioToApiValue(videoOptions.Ratio);
             AppLogger.Info("CreatePage.EnsureServerScriptContext request. assetTab=" + currentAssetTab + ", assetName=" + currentAssetName + ", style=" + videoOptions.ScriptStyle + ", ratio=" + videoOptions.Ratio + ", apiRatio=" + apiRatio + ", clarity=" + videoOptions.Clarity);
@@ -543,12 +542,12 @@ namespace CyteVel.ViewModels
                 ReplaceAssets(bundle);
                 // The step is set to 2 and the captured tab is put back, so the lookup below
                 // searches the tab the user was on.
-                CurrentStep = 2;
+                CurrentStep = CreationStep.Assets;
                 CurrentAssetTab = currentAssetTab;
                 // Matching uses the exact ordinal name. If the name was blank or nothing matches,
                 // the tab's first item is taken. Editing "Li" picks the refreshed "Li" entry;
                 // editing an unnamed item picks the first entry.
-                CreateAssetItem restoredAsset = System.Linq.Enumerable.FirstOrDefault(CurrentAssetItems, item => !string.IsNullOrWhiteSpace(currentAssetName) && string.Equals(item.Name, currentAssetName, StringComparison.Ordinal)) ?? System.Linq.Enumerable.FirstOrDefault(CurrentAssetItems);
+                CreateAssetItem restoredAsset = CurrentAssetItems.FirstOrDefault(item => !string.IsNullOrWhiteSpace(currentAssetName) && string.Equals(item.Name, currentAssetName, StringComparison.Ordinal)) ?? CurrentAssetItems.FirstOrDefault();
                 if (restoredAsset == null)
                 {
                     AppLogger.Info("CreatePage.EnsureServerScriptContext completed. scriptId=" + ScriptId + ", asset not found after refresh.");
@@ -653,7 +652,7 @@ namespace CyteVel.ViewModels
                 // Merging can put a different object in place of the generated one, so it is
                 // looked up again by id. If no id matches but the original object is still listed,
                 // that object is selected; otherwise the selection is left unchanged.
-                CreateAssetItem matchedAsset = System.Linq.Enumerable.FirstOrDefault(CurrentAssetItems, item => item.Id == generatedAsset.Id);
+                CreateAssetItem matchedAsset = CurrentAssetItems.FirstOrDefault(item => item.Id == generatedAsset.Id);
                 if (matchedAsset != null)
                 {
                     SelectAsset(matchedAsset);

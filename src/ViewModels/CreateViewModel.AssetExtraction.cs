@@ -217,7 +217,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         {
             StopStepOneWaitingOverlay();
             AppLogger.Error($"CreateViewModel.GenerateAssetsFromCurrentScriptAsync business error. code={exception.Code}", exception);
-            CurrentStep = 1;
+            CurrentStep = CreationStep.Script;
             CurrentAssetTab = 1;
             ScriptId = string.Empty;
             // With suppression on, the page state is already reset, and the exception is rethrown
@@ -255,7 +255,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         ScriptId = bundle.ScriptId;
         StopStepOneWaitingOverlay();
         ReplaceAssets(bundle);
-        CurrentStep = 2;
+        CurrentStep = CreationStep.Assets;
         CurrentAssetTab = 1;
         AppLogger.Info($"CreatePage.MoveNext completed. nextStep={CurrentStep}, assetTab={CurrentAssetTab}, scriptId={ScriptId}");
     }

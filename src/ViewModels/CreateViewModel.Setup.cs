@@ -32,7 +32,7 @@ public sealed partial class CreateViewModel : ViewModelBase
     /// Starts at 1 to match Steps, whose first entry is built with IsActive; currentAssetTab
     /// likewise matches the first asset tab, built with Index 1 and IsSelected.
     /// </summary>
-    private int currentStep = 1;
+    private int currentStep = CreationStep.Script;
     private int currentAssetTab = 1;
     private bool isAiAssetGenerationMode = true;
     private bool subtitleEnabled = true;

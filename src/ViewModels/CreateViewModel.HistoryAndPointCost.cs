@@ -45,7 +45,7 @@ public sealed partial class CreateViewModel : ViewModelBase
             OnPropertyChanged("HasStoryboardHistoryItems");
             OnPropertyChanged("ShowStoryboardHistoryEmpty");
             AppLogger.Info("CreatePage.GetStoryboardHisData request. storyboardId=" + storyboardId);
-            IReadOnlyList<StoryboardHistoryVideoItem> historyItems = await AiComicDramaApiClient.GetStoryboardHistoryVideoListAsync(storyboardId).ConfigureAwait(continueOnCapturedContext: true);
+            IReadOnlyList<StoryboardHistoryVideoItem> historyItems = await AiComicDramaApiClient.GetStoryboardHistoryVideoListAsync(storyboardId);
             // The user may select another storyboard while the request is pending, so a late
             // result for a scene that is no longer selected is dropped. A null selection also
             // fails this check and drops the result; the finally block still resets the loading
@@ -64,7 +64,7 @@ public sealed partial class CreateViewModel : ViewModelBase
                 // server item.
                 StoryboardHistoryItems.Add(new StoryboardHistoryVideoItem
                 {
-                    Title = (string.IsNullOrWhiteSpace(item.Title) ? $"历史分镜{historyIndex}" : item.Title),
+                    Title = string.IsNullOrWhiteSpace(item.Title) ? $"历史分镜{historyIndex}" : item.Title,
                     CoverImage = item.CoverImage,
                     VideoUrl = item.VideoUrl,
                     AffirmVideo = item.AffirmVideo,
@@ -124,7 +124,7 @@ public sealed partial class CreateViewModel : ViewModelBase
         }
         // The history entry's own relation assets are used when it has any; otherwise the assets
         // of the currently selected storyboard are used.
-        IReadOnlyList<StoryboardRelationAsset> relationAssets = ((historyItem.RelationAssets.Count > 0) ? historyItem.RelationAssets : BuildSelectedStoryboardRelationAssets());
+        IReadOnlyList<StoryboardRelationAsset> relationAssets = historyItem.RelationAssets.Count > 0 ? historyItem.RelationAssets : BuildSelectedStoryboardRelationAssets();
         // The || short-circuits, so the confirmation dialog appears only after the assets pass the
         // readiness check.
         if (!EnsureRelationAssetsReady(relationAssets, "重新生成分镜失败", BuildStoryboardContextText(SelectedStoryboard)) || MessageBox.Show("是否使用该历史分镜重新生成？", "提示", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
@@ -157,7 +157,7 @@ public sealed partial class CreateViewModel : ViewModelBase
             // Id 12 and AssetName Ann.
             storyboardPrompt = RestoreStoryboardAssetReferences(storyboardPrompt, relationAssets);
             AppLogger.Info($"CreatePage.UseStoryboardHistory request. scriptId={ScriptId}, storyboardId={selectedStoryboardId}, historyVideo={historyItem.VideoUrl}, relationAssets={relationAssets.Count}");
-            await AiComicDramaApiClient.RegenerateStoryboardVideoAsync(selectedStoryboardId, storyboardPrompt, prompt, relationAssets, history, historyItem.BackgroundMusicUrl, historyItem.BackgroundMusicName, historyItem.BackgroundMusicVolume, historyItem.BackgroundMusicCoordinate).ConfigureAwait(continueOnCapturedContext: true);
+            await AiComicDramaApiClient.RegenerateStoryboardVideoAsync(selectedStoryboardId, storyboardPrompt, prompt, relationAssets, history, historyItem.BackgroundMusicUrl, historyItem.BackgroundMusicName, historyItem.BackgroundMusicVolume, historyItem.BackgroundMusicCoordinate);
             AppLogger.Info("CreatePage.UseStoryboardHistory success. scriptId=" + ScriptId + ", storyboardId=" + selectedStoryboardId);
             if (!string.IsNullOrWhiteSpace(selectedStoryboardId))
             {
@@ -167,9 +167,9 @@ public sealed partial class CreateViewModel : ViewModelBase
             }
             // The list is reloaded before the history refresh is marked and run, then polling
             // starts to track the new generation.
-            await LoadStoryboardListAsync().ConfigureAwait(continueOnCapturedContext: true);
+            await LoadStoryboardListAsync();
             MarkStoryboardHistoryRefreshPending(selectedStoryboardId);
-            await RefreshSelectedStoryboardHistoryIfPendingAsync().ConfigureAwait(continueOnCapturedContext: true);
+            await RefreshSelectedStoryboardHistoryIfPendingAsync();
             StartStoryboardPolling();
         }
         catch (ApiBusinessException ex)
@@ -181,16 +181,16 @@ public sealed partial class CreateViewModel : ViewModelBase
             {
                 return;
             }
-            if (await TryHandleRightsErrorAsync(ex).ConfigureAwait(continueOnCapturedContext: true))
+            if (await TryHandleRightsErrorAsync(ex))
             {
                 return;
             }
             MessageBox.Show(ex.Message, "重新生成分镜失败", MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            AppLogger.Error("CreateViewModel.UseStoryboardHistoryAsync failed.", ex2);
-            MessageBox.Show(ex2.Message, "重新生成分镜失败", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppLogger.Error("CreateViewModel.UseStoryboardHistoryAsync failed.", ex);
+            MessageBox.Show(ex.Message, "重新生成分镜失败", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -200,11 +200,11 @@ public sealed partial class CreateViewModel : ViewModelBase
             IsStoryboardVideoWaiting = false;
         }
     }
-/// <summary>
-/// Returns the character count used to price re-splitting into storyboards. The trimmed script
-/// length is used when it is positive; otherwise the storyboard text is counted.
-/// </summary>
-private int GetStoryboardPointWordCount()
+    /// <summary>
+    /// Returns the character count used to price re-splitting into storyboards. The trimmed script
+    /// length is used when it is positive; otherwise the storyboard text is counted.
+    /// </summary>
+    private int GetStoryboardPointWordCount()
     {
         int contentLength = ScriptContent.Trim().Length;
         if (contentLength > 0)
@@ -213,7 +213,7 @@ private int GetStoryboardPointWordCount()
         }
         // For each item, Prompt and Description are joined, trimmed and counted, and empty results
         // are dropped. Items "ab" plus "c " and "" plus "" give 3 + 0 = 3.
-        int storyboardTextLength = StoryboardItems.Select((StoryboardSceneItem item) => (item.Prompt + item.Description).Trim()).Where((string text) => !string.IsNullOrWhiteSpace(text)).Sum((string text) => text.Length);
+        int storyboardTextLength = StoryboardItems.Select(item => (item.Prompt + item.Description).Trim()).Where(text => !string.IsNullOrWhiteSpace(text)).Sum(text => text.Length);
         if (storyboardTextLength > 0)
         {
             AppLogger.Info($"CreatePage.RegenerateStoryboard point word count fallback. scriptId={ScriptId}, storyboardTextLength={storyboardTextLength}, storyboardCount={StoryboardItems.Count}");
@@ -231,16 +231,16 @@ private int GetStoryboardPointWordCount()
             // Only type 3 uses a duration: the larger of size and the summed DurationSeconds. With
             // size 5 and items lasting 4 and 6 seconds, it is max(5, 10) = 10; with no items it is
             // just size.
-            int videoDurationCount = ((type == 3) ? Math.Max(size, (storyboardVideoItems ?? Array.Empty<StoryboardSceneItem>()).Select((StoryboardSceneItem item) => item.DurationSeconds).DefaultIfEmpty(0).Sum()) : 0);
+            int videoDurationCount = type == 3 ? Math.Max(size, (storyboardVideoItems ?? Array.Empty<StoryboardSceneItem>()).Select(item => item.DurationSeconds).DefaultIfEmpty(0).Sum()) : 0;
             AppLogger.Info($"CreatePage.ConfirmPointCost request. type={type}, size={size}, videoDurationCount={videoDurationCount}, scriptId={ScriptId}");
             // Each type fills a different argument slot: type 1 sends size first, type 2 sends
             // size second or the reference image count third, and type 3 sends the duration fifth
             // along with ScriptId. An unknown type yields 0.
             int cost = type switch
             {
-                1 => await AiComicDramaApiClient.CalculatePointsAsync(size, 0, 0, 0, 0, "").ConfigureAwait(continueOnCapturedContext: true),
-                2 => (refImageCount <= 0) ? (await AiComicDramaApiClient.CalculatePointsAsync(0, size, 0, 0, 0, "").ConfigureAwait(continueOnCapturedContext: true)) : (await AiComicDramaApiClient.CalculatePointsAsync(0, 0, refImageCount, 0, 0, "").ConfigureAwait(continueOnCapturedContext: true)),
-                3 => await AiComicDramaApiClient.CalculatePointsAsync(0, 0, 0, 0, videoDurationCount, ScriptId).ConfigureAwait(continueOnCapturedContext: true),
+                1 => await AiComicDramaApiClient.CalculatePointsAsync(size, 0, 0, 0, 0, ""),
+                2 => refImageCount <= 0 ? await AiComicDramaApiClient.CalculatePointsAsync(0, size, 0, 0, 0, "") : await AiComicDramaApiClient.CalculatePointsAsync(0, 0, refImageCount, 0, 0, ""),
+                3 => await AiComicDramaApiClient.CalculatePointsAsync(0, 0, 0, 0, videoDurationCount, ScriptId),
                 _ => 0,
             };
             AppLogger.Info($"CreatePage.ConfirmPointCost response. type={type}, size={size}, refImageCount={refImageCount}, videoDurationCount={videoDurationCount}, scriptId={ScriptId}, points={cost}");
@@ -266,26 +266,26 @@ private int GetStoryboardPointWordCount()
             {
                 return false;
             }
-            if (await TryHandleRightsErrorAsync(ex).ConfigureAwait(continueOnCapturedContext: true))
+            if (await TryHandleRightsErrorAsync(ex))
             {
                 return false;
             }
             MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            AppLogger.Error($"CreateViewModel.ConfirmPointCostAsync failed. type={type}, size={size}, scriptId={ScriptId}", ex2);
+            AppLogger.Error($"CreateViewModel.ConfirmPointCostAsync failed. type={type}, size={size}, scriptId={ScriptId}", ex);
             MessageBox.Show("积分消耗确认失败。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
     }
 
-/// <summary>
-/// Returns the caller's message when it is usable. Otherwise it builds a default question from type
-/// and size, and type 2 batch text includes the count and CurrentAssetTitle.
-/// </summary>
-private string NormalizePointCostConfirmMessage(int type, int size, string message, IEnumerable<StoryboardSceneItem> storyboardVideoItems)
+    /// <summary>
+    /// Returns the caller's message when it is usable. Otherwise it builds a default question from type
+    /// and size, and type 2 batch text includes the count and CurrentAssetTitle.
+    /// </summary>
+    private string NormalizePointCostConfirmMessage(int type, int size, string message, IEnumerable<StoryboardSceneItem> storyboardVideoItems)
     {
         if (!string.IsNullOrWhiteSpace(message) && !ContainsMojibakeMarker(message))
         {
@@ -298,12 +298,12 @@ private string NormalizePointCostConfirmMessage(int type, int size, string messa
                 confirmMessage = "是否重新分镜？";
                 break;
             case 2:
-                confirmMessage = ((size > 1) ? $"是否批量生成{size}个{CurrentAssetTitle}图片？" : "是否开始AI生图？");
+                confirmMessage = size > 1 ? $"是否批量生成{size}个{CurrentAssetTitle}图片？" : "是否开始AI生图？";
                 break;
             case 3:
                 // Skip(1).Any() is true when there are at least two items, without counting the
                 // whole sequence. So two scenes of size 1 still get the batch wording.
-                confirmMessage = ((size > 1 || (storyboardVideoItems != null && storyboardVideoItems.Skip(1).Any())) ? "是否批量生成分镜视频？" : "是否生成当前分镜视频？");
+                confirmMessage = size > 1 || (storyboardVideoItems != null && storyboardVideoItems.Skip(1).Any()) ? "是否批量生成分镜视频？" : "是否生成当前分镜视频？";
                 break;
             default:
                 confirmMessage = "是否继续？";
@@ -325,9 +325,9 @@ private string NormalizePointCostConfirmMessage(int type, int size, string messa
             22959, 28729, 23114, 23143, 24936, 38095, 20634, 27942, 23104, 31241,
             38322, 21211, 21345, 37385, 24896, 36495, 38315, 20349, 38175
         };
-        return value.Any((char c) => markers.Contains((int)c));
+        return value.Any(c => markers.Contains(c));
     }
-private void AppendStoryboardAssetReference(string assetName)
+    private void AppendStoryboardAssetReference(string assetName)
     {
         if (string.IsNullOrWhiteSpace(assetName))
         {
@@ -336,7 +336,7 @@ private void AppendStoryboardAssetReference(string assetName)
         string reference = "@" + assetName + "#";
         if (!SelectedStoryboardPrompt.Contains(reference, StringComparison.OrdinalIgnoreCase))
         {
-            SelectedStoryboardPrompt = (string.IsNullOrWhiteSpace(SelectedStoryboardPrompt) ? reference : (SelectedStoryboardPrompt.TrimEnd() + " " + reference));
+            SelectedStoryboardPrompt = string.IsNullOrWhiteSpace(SelectedStoryboardPrompt) ? reference : SelectedStoryboardPrompt.TrimEnd() + " " + reference;
         }
     }
     private int? InsertStoryboardAssetReferenceAtCaret(string assetName, int caretIndex)
@@ -352,7 +352,7 @@ private void AppendStoryboardAssetReference(string assetName)
         int removeStart = Math.Clamp(caretIndex - 1, 0, prompt.Length);
         // When the character just before the caret is the '@' the user typed, it is replaced.
         // Prompt "ab@" with caret 3 becomes "ab@Ann#", and 5 is returned.
-        int removeLength = ((removeStart < prompt.Length && prompt[removeStart] == '@') ? 1 : 0);
+        int removeLength = removeStart < prompt.Length && prompt[removeStart] == '@' ? 1 : 0;
         SelectedStoryboardPrompt = prompt.Remove(removeStart, removeLength).Insert(removeStart, reference);
         return reference.Length;
     }
@@ -360,7 +360,7 @@ private void AppendStoryboardAssetReference(string assetName)
     private static string StripStoryboardAssetReferences(string prompt, IReadOnlyList<StoryboardRelationAsset> relationAssets)
     {
         string normalizedPrompt = prompt;
-        foreach (StoryboardRelationAsset asset in relationAssets.Where((StoryboardRelationAsset item) => item.Id > 0 && !string.IsNullOrWhiteSpace(item.AssetName)).OrderByDescending((StoryboardRelationAsset item) => item.Id.ToString().Length))
+        foreach (StoryboardRelationAsset asset in relationAssets.Where(item => item.Id > 0 && !string.IsNullOrWhiteSpace(item.AssetName)).OrderByDescending(item => item.Id.ToString().Length))
         {
             normalizedPrompt = normalizedPrompt.Replace($"@{asset.Id}#", "@" + asset.AssetName + "#", StringComparison.OrdinalIgnoreCase);
         }
@@ -370,27 +370,27 @@ private void AppendStoryboardAssetReference(string assetName)
     private static string RestoreStoryboardAssetReferences(string prompt, IReadOnlyList<StoryboardRelationAsset> relationAssets)
     {
         string normalizedPrompt = prompt;
-        foreach (StoryboardRelationAsset asset in relationAssets.Where((StoryboardRelationAsset item) => item.Id > 0 && !string.IsNullOrWhiteSpace(item.AssetName)).OrderByDescending((StoryboardRelationAsset item) => item.AssetName.Length))
+        foreach (StoryboardRelationAsset asset in relationAssets.Where(item => item.Id > 0 && !string.IsNullOrWhiteSpace(item.AssetName)).OrderByDescending(item => item.AssetName.Length))
         {
             normalizedPrompt = normalizedPrompt.Replace("@" + asset.AssetName + "#", $"@{asset.Id}#", StringComparison.OrdinalIgnoreCase);
         }
         return normalizedPrompt;
     }
-/// <summary>
-/// Keeps the selection pointing at an item in the current StoryboardItems, for example after it is
-/// reloaded. It matches by id first, then by a positive Index, and otherwise falls back to the
-/// first item, or null when the list is empty.
-/// </summary>
-private void EnsureSelectedStoryboard()
+    /// <summary>
+    /// Keeps the selection pointing at an item in the current StoryboardItems, for example after it is
+    /// reloaded. It matches by id first, then by a positive Index, and otherwise falls back to the
+    /// first item, or null when the list is empty.
+    /// </summary>
+    private void EnsureSelectedStoryboard()
     {
         string selectedStoryboardId = SelectedStoryboard?.StoryboardId ?? string.Empty;
         int selectedStoryboardIndex = SelectedStoryboard?.Index ?? 0;
         // An empty id makes the predicate false for every item, so the search moves on to the
         // Index match.
-        StoryboardSceneItem selected = StoryboardItems.FirstOrDefault((StoryboardSceneItem item) => !string.IsNullOrWhiteSpace(selectedStoryboardId) && string.Equals(item.StoryboardId, selectedStoryboardId, StringComparison.Ordinal));
+        StoryboardSceneItem selected = StoryboardItems.FirstOrDefault(item => !string.IsNullOrWhiteSpace(selectedStoryboardId) && string.Equals(item.StoryboardId, selectedStoryboardId, StringComparison.Ordinal));
         if (selected == null)
         {
-            selected = StoryboardItems.FirstOrDefault((StoryboardSceneItem item) => selectedStoryboardIndex > 0 && item.Index == selectedStoryboardIndex);
+            selected = StoryboardItems.FirstOrDefault(item => selectedStoryboardIndex > 0 && item.Index == selectedStoryboardIndex);
         }
         if (selected != null)
         {
@@ -434,7 +434,7 @@ private void EnsureSelectedStoryboard()
             IsBusy = true;
             BusyMessage = "正在重新提取素材，请稍候...";
             AppLogger.Info($"CreatePage.ReExtractAssets request. scriptId={ScriptId}, assetTab={CurrentAssetTab}");
-            ComicAssetBundle bundle = await AiComicDramaApiClient.ReExtractAssetsAsync(ScriptId, CurrentAssetTab).ConfigureAwait(continueOnCapturedContext: true);
+            ComicAssetBundle bundle = await AiComicDramaApiClient.ReExtractAssetsAsync(ScriptId, CurrentAssetTab);
             MergeAssets(CurrentAssetTab, bundle);
             AppLogger.Info($"CreatePage.ReExtractAssets success. scriptId={ScriptId}, assetTab={CurrentAssetTab}, characterCount={bundle.Characters.Count}, sceneCount={bundle.Scenes.Count}, propCount={bundle.Props.Count}");
         }
@@ -443,16 +443,16 @@ private void EnsureSelectedStoryboard()
             AppLogger.Error("CreateViewModel.HandlePrimaryActionAsync business error. code=" + ex.Code, ex);
             // Unlike the storyboard actions, only rights errors get special handling here; other
             // business errors show their message.
-            if (await TryHandleRightsErrorAsync(ex).ConfigureAwait(continueOnCapturedContext: true))
+            if (await TryHandleRightsErrorAsync(ex))
             {
                 return;
             }
             MessageBox.Show(ex.Message, "重新提取失败", MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            AppLogger.Error("CreateViewModel.HandlePrimaryActionAsync failed.", ex2);
-            MessageBox.Show(ex2.Message, "重新提取失败", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppLogger.Error("CreateViewModel.HandlePrimaryActionAsync failed.", ex);
+            MessageBox.Show(ex.Message, "重新提取失败", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -475,15 +475,14 @@ private void EnsureSelectedStoryboard()
             return false;
         }
         BusyMessage = "正在整理" + CurrentAssetTitle + "素材，请稍候...";
-        AppLogger.Info($"CreatePage.FinalizeAssets start. assetTab={CurrentAssetTab}, count={items.Length}, assets={string.Join("|", items.Select((CreateAssetItem createAssetItem) => $"id={createAssetItem.Id},name={createAssetItem.Name},status={createAssetItem.Status},imageUrl={createAssetItem.ImageUrl}"))}");
+        AppLogger.Info($"CreatePage.FinalizeAssets start. assetTab={CurrentAssetTab}, count={items.Length}, assets={string.Join("|", items.Select(createAssetItem => $"id={createAssetItem.Id},name={createAssetItem.Name},status={createAssetItem.Status},imageUrl={createAssetItem.ImageUrl}"))}");
         // Items are processed one at a time, and a failure is only logged, so the remaining items
         // still run.
-        CreateAssetItem[] pendingItems = items;
-        foreach (CreateAssetItem item in pendingItems)
+        foreach (CreateAssetItem item in items)
         {
             try
             {
-                await FinalizeAssetImageAsync(item, "nextStep").ConfigureAwait(continueOnCapturedContext: true);
+                await FinalizeAssetImageAsync(item, "nextStep");
             }
             catch (Exception ex)
             {
@@ -498,21 +497,20 @@ private void EnsureSelectedStoryboard()
     /// </summary>
     private async Task<bool> SaveReadyDraftAssetsBeforeMoveNextAsync()
     {
-        CreateAssetItem[] draftReadyItems = CurrentAssetItems.Where((CreateAssetItem item) => (item.Id <= 0 || item.IsDraft) && !string.IsNullOrWhiteSpace(item.ImageUrl)).ToArray();
+        CreateAssetItem[] draftReadyItems = CurrentAssetItems.Where(item => (item.Id <= 0 || item.IsDraft) && !string.IsNullOrWhiteSpace(item.ImageUrl)).ToArray();
         if (draftReadyItems.Length == 0)
         {
             return true;
         }
         CreateAssetItem originalSelectedAsset = SelectedAsset;
-        CreateAssetItem[] pendingItems = draftReadyItems;
-        foreach (CreateAssetItem item in pendingItems)
+        foreach (CreateAssetItem item in draftReadyItems)
         {
             // SaveSelectedAssetAsync works on the selected asset, so each draft is selected before
             // it is saved. After the first failure, that draft stays selected and the loop stops.
             SelectAsset(item);
             try
             {
-                if (!(await SaveSelectedAssetAsync(showMessage: false)))
+                if (!await SaveSelectedAssetAsync(showMessage: false))
                 {
                     MessageBox.Show("请先保存当前" + CurrentAssetTitle + "，保存成功后再进入下一步。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     return false;
@@ -521,17 +519,17 @@ private void EnsureSelectedStoryboard()
             catch (ApiBusinessException ex)
             {
                 AppLogger.Error("CreateViewModel.SaveReadyDraftAssetsBeforeMoveNextAsync business error. code=" + ex.Code, ex);
-                if (await TryHandleRightsErrorAsync(ex).ConfigureAwait(continueOnCapturedContext: true))
+                if (await TryHandleRightsErrorAsync(ex))
                 {
                     return false;
                 }
                 MessageBox.Show(ex.Message, "保存失败", MessageBoxButton.OK, MessageBoxImage.Information);
                 return false;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                AppLogger.Error("CreateViewModel.SaveReadyDraftAssetsBeforeMoveNextAsync failed.", ex2);
-                MessageBox.Show(ex2.Message, "保存失败", MessageBoxButton.OK, MessageBoxImage.Error);
+                AppLogger.Error("CreateViewModel.SaveReadyDraftAssetsBeforeMoveNextAsync failed.", ex);
+                MessageBox.Show(ex.Message, "保存失败", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
         }
@@ -544,18 +542,17 @@ private void EnsureSelectedStoryboard()
         return true;
     }
 
-/// <summary>
-/// Uploads an asset's image so the server can finalize it, then applies the server's result. Assets
-/// without a positive id or an image are skipped; source appears only in the logs.
-/// </summary>
-private async Task FinalizeAssetImageAsync(CreateAssetItem item, string source)
+    /// <summary>
+    /// Uploads an asset's image so the server can finalize it, then applies the server's result. Assets
+    /// without a positive id or an image are skipped; source appears only in the logs.
+    /// </summary>
+    private async Task FinalizeAssetImageAsync(CreateAssetItem item, string source)
     {
         if (item.Id > 0 && !string.IsNullOrWhiteSpace(item.ImageUrl))
         {
             AppLogger.Info($"CreatePage.FinalizeAsset request. source={source}, assetId={item.Id}, name={item.Name}, status={item.Status}, imageUrl={item.ImageUrl}");
-            CreateAssetItem beforeSnapshot = item;
-            CreateAssetItem afterSnapshot = await AiComicDramaApiClient.UploadAssetImageAsync(item.Id, item.ImageUrl).ConfigureAwait(continueOnCapturedContext: true);
-            ApplyServerImageFinalize(beforeSnapshot, afterSnapshot);
+            CreateAssetItem serverItem = await AiComicDramaApiClient.UploadAssetImageAsync(item.Id, item.ImageUrl);
+            ApplyServerImageFinalize(item, serverItem);
             // This check reads item after the server result has been applied. Ready is set locally
             // only when the asset still is not ready, still has an image, and shows no generation
             // error from the server.

@@ -199,7 +199,7 @@ namespace CyteVel.ViewModels
                 ScriptContent = content.Trim();
                 ApplyVideoSettings(settings);
                 await GenerateAssetsFromCurrentScriptAsync(true);
-                return CurrentStep >= 2 && CharacterItems.Count > 0;
+                return CurrentStep >= CreationStep.Assets && CharacterItems.Count > 0;
             }
             catch (ApiBusinessException)
             {
@@ -221,7 +221,7 @@ namespace CyteVel.ViewModels
 
         public void ShowStepOne()
         {
-            CurrentStep = 1;
+            CurrentStep = CreationStep.Script;
             CurrentAssetTab = 1;
         }
 
@@ -498,7 +498,7 @@ namespace CyteVel.ViewModels
             var mergedUrl = !string.IsNullOrWhiteSpace(detail?.MergedUrl) ? detail.MergedUrl : work.ResultUrl;
             if (!string.IsNullOrWhiteSpace(mergedUrl))
             {
-                CurrentStep = 4;
+                CurrentStep = CreationStep.FinalVideo;
                 FinalVideoStatus = 8;
                 FinalMergedVideoUrl = mergedUrl;
                 IsMergeWaiting = false;
@@ -513,7 +513,7 @@ namespace CyteVel.ViewModels
 
             if (StoryboardItems.Count > 0)
             {
-                CurrentStep = 3;
+                CurrentStep = CreationStep.Storyboard;
                 SetStoryboardWaiting(false);
                 if (StoryboardItems.Any(item => item.IsGenerating))
                 {
@@ -526,12 +526,12 @@ namespace CyteVel.ViewModels
             var firstUnfinishedTab = GetFirstUnfinishedAssetTab();
             if (firstUnfinishedTab > 0)
             {
-                CurrentStep = 2;
+                CurrentStep = CreationStep.Assets;
                 CurrentAssetTab = firstUnfinishedTab;
                 return;
             }
 
-            CurrentStep = 2;
+            CurrentStep = CreationStep.Assets;
             CurrentAssetTab = 3;
             SetStoryboardWaiting(false);
         }

@@ -54,7 +54,7 @@ namespace CyteVel.ViewModels
             // The mode choice is offered only on step 1 and only before any characters exist. A
             // dismissed dialog (None) stops here. AutoAgent leaves the step machine entirely, and
             // any other mode falls through to the professional flow below.
-            if (CurrentStep == 1 && CharacterItems.Count == 0)
+            if (CurrentStep == CreationStep.Script && CharacterItems.Count == 0)
             {
                 var mode = ShowCreateModeSelection();
                 if (mode == ComicCreationMode.None) { return; }
@@ -67,7 +67,7 @@ namespace CyteVel.ViewModels
 
             // On the asset step, ready drafts are saved first; a false result cancels the move
             // before the busy state is entered.
-            if (CurrentStep == 2 && !await SaveReadyDraftAssetsBeforeMoveNextAsync())
+            if (CurrentStep == CreationStep.Assets && !await SaveReadyDraftAssetsBeforeMoveNextAsync())
             {
                 return;
             }
@@ -91,14 +91,14 @@ namespace CyteVel.ViewModels
                 };
                 AppLogger.Info($"CreatePage.MoveNext start. step={CurrentStep}, assetTab={CurrentAssetTab}, scriptLength={ScriptContent.Length}, scriptId={ScriptId}, characterCount={CharacterItems.Count}, sceneCount={SceneItems.Count}, propCount={PropItems.Count}");
 
-                if (CurrentStep == 1)
+                if (CurrentStep == CreationStep.Script)
                 {
                     // If characters already exist, for example after the user stepped back to the
                     // script, they are kept and the wizard jumps to tab 1 without regenerating.
                     // This return still runs the finally block, so IsBusy is cleared.
                     if (CharacterItems.Count > 0)
                     {
-                        CurrentStep = 2;
+                        CurrentStep = CreationStep.Assets;
                         CurrentAssetTab = 1;
                         return;
                     }
@@ -107,7 +107,7 @@ namespace CyteVel.ViewModels
                     return;
                 }
 
-                if (CurrentStep == 2)
+                if (CurrentStep == CreationStep.Assets)
                 {
                     // After a successful finalize, only the current tab's asset list is refetched
                     // and merged, so the readiness check below sees the server's latest statuses.
@@ -155,7 +155,7 @@ namespace CyteVel.ViewModels
 
                 // The step 3 guards run in order: no clips, clips still generating, then clips
                 // unfinished. The merge starts only when all three pass.
-                if (CurrentStep == 3)
+                if (CurrentStep == CreationStep.Storyboard)
                 {
                     if (StoryboardItems.Count == 0)
                     {
@@ -182,7 +182,7 @@ namespace CyteVel.ViewModels
                     return;
                 }
 
-                if (CurrentStep == 4)
+                if (CurrentStep == CreationStep.FinalVideo)
                 {
                     // A merge still in progress gets one status refresh here. A false result
                     // leaves the view in its current state without a dialog, and the method stops.
@@ -226,9 +226,9 @@ namespace CyteVel.ViewModels
                 // an empty storyboard page.
                 if (await TryHandleRightsErrorAsync(error))
                 {
-                    if (CurrentStep == 3 && StoryboardItems.Count == 0)
+                    if (CurrentStep == CreationStep.Storyboard && StoryboardItems.Count == 0)
                     {
-                        CurrentStep = 2;
+                        CurrentStep = CreationStep.Assets;
                         CurrentAssetTab = 3;
                     }
                 }
@@ -370,13 +370,13 @@ namespace CyteVel.ViewModels
         /// </summary>
         private void MovePrevious()
         {
-            if (CurrentStep == 3)
+            if (CurrentStep == CreationStep.Storyboard)
             {
                 storyboardPollTimer.Stop();
                 SetStoryboardWaiting(false);
             }
 
-            if (CurrentStep == 4)
+            if (CurrentStep == CreationStep.FinalVideo)
             {
                 mergePollTimer.Stop();
                 IsMergeWaiting = false;
@@ -385,11 +385,11 @@ namespace CyteVel.ViewModels
             // Within step 2, Back first walks the tabs down to tab 1. Otherwise the step
             // decrements and never goes below 1. Going from step 3 to step 2 keeps the current
             // asset tab.
-            if (CurrentStep == 2 && CurrentAssetTab > 1)
+            if (CurrentStep == CreationStep.Assets && CurrentAssetTab > 1)
             {
                 CurrentAssetTab--;
             }
-            else if (CurrentStep > 1)
+            else if (CurrentStep > CreationStep.Script)
             {
                 CurrentStep--;
             }
@@ -413,7 +413,7 @@ namespace CyteVel.ViewModels
         /// </summary>
         private async Task StartStoryboardGenerationAsync()
         {
-            CurrentStep = 3;
+            CurrentStep = CreationStep.Storyboard;
             storyboardEmptyPollAttempts = 0;
             SetStoryboardWaiting(true, "正在加载分镜，请稍候...");
             await RefreshAssetStoreForStoryboardAsync();
@@ -560,7 +560,7 @@ namespace CyteVel.ViewModels
         private void EnterMergeWaitingState()
         {
             SetStoryboardWaiting(false);
-            CurrentStep = 4;
+            CurrentStep = CreationStep.FinalVideo;
             FinalVideoStatus = 7;
             IsMergeWaiting = true;
             MergeWaitingMessage = "正在合成视频，请稍候...";
