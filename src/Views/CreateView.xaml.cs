@@ -9,6 +9,7 @@
  * storyboard prompt to the view model as an asset mention.
  */
 using CyteVel.Controls;
+using CyteVel.Models;
 using CyteVel.ViewModels;
 using System;
 using System.Linq;
@@ -108,7 +109,7 @@ public partial class CreateView : UserControl
             // preview stays open.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (viewModel.CurrentStep != 3)
+                if (viewModel.CurrentStep != CreationStep.Storyboard)
                 {
                     viewModel.CloseVideoPreviewCommand.Execute(null);
                     StoryboardPreviewPlayer.Stop();

@@ -1266,7 +1266,7 @@ public partial class MembershipPurchaseWindow : Window, INotifyPropertyChanged
     /// </summary>
     private static string ResolveFuelBadgeImagePath(params string[] values)
     {
-        var combined = string.Concat(values.Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value)).Replace(" ", string.Empty);
+        var combined = string.Concat(values.Where(value => !string.IsNullOrWhiteSpace(value))).Replace(" ", string.Empty);
         if (combined.Contains("22000", StringComparison.OrdinalIgnoreCase))
         {
             return "pack://application:,,,/Assets/Images/membership/fuel-badge-22000.png";

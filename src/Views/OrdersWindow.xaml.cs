@@ -136,13 +136,12 @@ public partial class OrdersWindow : Window, INotifyPropertyChanged
     {
         // Marking Click handled keeps it from bubbling further up the element tree.
         e.Handled = true;
-        var owner = this;
         var dialog = new ComplaintReportWindow
         {
-            Owner = owner
+            Owner = this
         };
 
-        ShowOverlayDialog(dialog, owner);
+        ShowOverlayDialog(dialog, this);
     }
 
     private void OpenOrderTarget(OrderViewItem item)
